@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text;
 using DataStorage.SharedObjects;
 using ZENVANIX.Resources;
+using Schema = DataStorage.Schema;
 
 namespace ZENVANIX.DataStorage
 {
