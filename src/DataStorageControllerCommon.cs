@@ -1724,6 +1724,7 @@ namespace ZENVANIX.DataStorage
                     if (oldrows[0].AppType == null)// this is for the general not device specific
                     {
                         oldrows[0].BlobData = m.Settings;
+                        ops[0].Update(oldrows[0]);
                     }
                 }
                 else
@@ -2077,7 +2078,7 @@ namespace ZENVANIX.DataStorage
                 }
                 else if (temp.GroupType == "KINETICS")
                 {
-                    var dbindexKineticsMethd = dbindex;
+                    var dbindexKineticsMethd = 0;
 
                     var qry = "SELECT * FROM Groups WHERE Groups.GroupId='" + temp.GroupIdGuid + "'";
                     var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindexKineticsMethd].Search(qry, new object[0]);

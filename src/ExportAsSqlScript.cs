@@ -169,7 +169,7 @@ namespace ZENVANIX.DataStorage
 
         private void SaveVersionSoIfVersionsDoNotMatchTheScriptErrors()
         {
-
+            _sqlScript.Enqueue("INSERT INTO Version (Version) SELECT NULL WHERE (SELECT Version FROM Version) <> " + DataStorage.SchemaVersion + ";\n");
         }
 
         private Queue<string> _sqlScript;

@@ -29,6 +29,9 @@ namespace ZENVANIX.DataStorage {
                 _dtoProcessor = value;
                 _activeListeners = new ActiveListeners { DtoProcessor = _dtoProcessor };
                 _activeListeners.Subscribe(new Listener<RemoteDataStoreDto>().Bind(RemoteDataStoreHandler));             
+                _activeListeners.Subscribe(new Listener<EndExperimentDto>().Bind(EndExperimentHandler));
+                _activeListeners.Subscribe(new Listener<SendErrorsDto>().Bind(UnregisterOnFailedToSend));
+                _activeListeners.Subscribe(new Listener<UnsubscribeRemoteListenersDto>().Bind(UnregisterOnPcUnsubscribe));
             }
         }
 
@@ -126,8 +129,8 @@ namespace ZENVANIX.DataStorage {
         }
 
         private void UnregisterOnPcUnsubscribe(UnsubscribeRemoteListenersDto dto) {
-            // Only the first endpoint is compared; an empty list throws.
-            if (dto.EndpointsToRemove[0].LocationToSend == _remoteDataStoreLocation) {
+            // Only the first endpoint is compared.
+            if (dto.EndpointsToRemove.Count > 0 && dto.EndpointsToRemove[0].LocationToSend == _remoteDataStoreLocation) {
                 _dtoProcessor.Publish(new RemoteDataStoreDto { Verb = Verb.Register, Mode = Mode.State, TemporalProcessing = TemporalProcessing.OnlyLive, RemoteDataStoreId = Guid.Empty, LocationTakingControlOf = "<PCService Unsubscribed>", LocationOfRemoteDataStore = dto.EndpointsToRemove[0].LocationToSend  });               
             }
         }
