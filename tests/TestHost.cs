@@ -19,7 +19,7 @@ namespace DataStorage.Tests
     {
         public const string PcApplicationName = "ZENVANIX PC Service Application";
 
-        public static readonly string StoreFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Brimerel\\NanoDropOne\\DataStore\\1");
+        public static readonly string StoreFolder = StoreFolderOfTestConstructor();
 
         public readonly FrameworkImp Framework = new FrameworkImp();
         public readonly List<IDataTransferObject> Published = new List<IDataTransferObject>();
@@ -33,6 +33,13 @@ namespace DataStorage.Tests
             Bus.Published += dto => { lock (Published) Published.Add(dto); };
             Controller = new DataStorageController(true);
             Controller.Initialize(Framework.AppContext);
+        }
+
+        private static string StoreFolderOfTestConstructor()
+        {
+            var probe = new DataStorageController(true);
+            probe.Cleanup();
+            return probe.GetFolderPath();
         }
 
         public IDtoProcessor Bus
