@@ -486,6 +486,7 @@ namespace ZENVANIX.DataStorage
                         measurementsrows = op2.Search("SELECT * FROM Measurement WHERE _id='" + id + "'", new object[0]);
                         if (measurementsrows.Count > 0)
                         {
+                            dbindex = i;
                             break;
                         }
                     }

@@ -577,14 +577,14 @@ namespace ZENVANIX.DataStorage
         }
 
         /// <summary>
-        /// LocationListeningOn is a placeholder text, so the tether connection's key starts with
-        /// that text.
+        /// The tether connection listens on the tethered address, so its key is the tether key the
+        /// handlers look up.
         /// </summary>
         public ConnectionInfo TetheredConnection = new ConnectionInfo
         {
             LocationTakingControlOf = "http://169.254.153.1:1337",
             Name = ZENVANIXStrings.strTetheredPC,
-            LocationListeningOn =  "<Need to initialize this>"
+            LocationListeningOn =  "http://169.254.153.2:40527"
         };
     }
 }

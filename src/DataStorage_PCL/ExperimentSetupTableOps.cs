@@ -12,11 +12,12 @@ namespace ZENVANIX.DataStorage_PCL
         }
 
         /// <summary>
-        /// The first rows in the order they were written.
+        /// The first general rows (no AppType), in the order they were written: the callers read the general
+        /// settings here, also when device rows were written before them.
         /// </summary>
         public List<ExperimentSetupTableRow> Read(int count)
         {
-            return Search("SELECT * FROM ExperimentSetup ORDER BY rowid LIMIT @p0", count);
+            return Search("SELECT * FROM ExperimentSetup WHERE AppType IS NULL ORDER BY rowid LIMIT @p0", count);
         }
     }
 }
