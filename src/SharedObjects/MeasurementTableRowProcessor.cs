@@ -214,16 +214,7 @@ namespace DataStorage.SharedObjects
             if (text == null || !text.TrimStart().StartsWith("{")) return null;
             try
             {
-                using (var json = Json.JsonDocument.Parse(text))
-                {
-                    var map = new Dictionary<string, string>();
-                    foreach (var member in json.RootElement.EnumerateObject())
-                    {
-                        map[member.Name] = member.Value.ValueKind == Json.JsonValueKind.String ? member.Value.GetString()
-                            : member.Value.ValueKind == Json.JsonValueKind.Null ? null : member.Value.GetRawText();
-                    }
-                    return map;
-                }
+                return JsonSerializer.DeserializeFromString<Dictionary<string, object>>(text).ToDictionary(p => p.Key, p => (string)p.Value);
             }
             catch (Json.JsonException)
             {
