@@ -237,19 +237,21 @@ namespace DataStorage.Tests
         {
             using (var host = new TestHost())
             {
-                var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Brimerel Scientific", "NanoDrop", "quantmethods");
-                Directory.CreateDirectory(folder);
                 var id = Guid.NewGuid().ToString();
-                var path = Path.Combine(folder, id + ".qnt");
+                host.Send(new ChemometricMethodDownloadDto { Mode = Mode.Processed, MethodID = id, Base64EncodedQuantFile = "cT0x" });
+                // The download's folder, found by the file it wrote.
+                var appData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                var path = Directory.GetDirectories(appData).SelectMany(Directory.GetDirectories).Select(d => Path.Combine(d, "quantmethods", id + ".qnt")).Single(File.Exists);
+                var folder = Path.GetDirectoryName(path);
                 try
                 {
-                    File.WriteAllText(path, "q=1");
+                    Assert.Equal("q=1", File.ReadAllText(path));
                     host.Send(new ChemometricMethodEncodeDto { MethodID = id });
                     ChemometricMethodDownloadDto answer = null;
                     for (int i = 0; i < 100 && answer == null; i++)
                     {
                         Thread.Sleep(20);
-                        lock (host.Published) answer = host.Published.OfType<ChemometricMethodDownloadDto>().FirstOrDefault(d => d.MethodID == id);
+                        lock (host.Published) answer = host.Published.OfType<ChemometricMethodDownloadDto>().Where(d => d.MethodID == id).Skip(1).FirstOrDefault();
                     }
                     Assert.Equal("cT0x", answer.Base64EncodedQuantFile);
 
