@@ -39,6 +39,7 @@ namespace DataStorage.Tests
                 var dyes = host.Send(new GroupQueryDto { GetDyesOnly = true }).Single().ReturnedDyes;
                 Assert.True(dyes.Count > 1);
                 Assert.Equal("None", dyes[0].Name);
+                Assert.All(dyes, d => Assert.NotEqual(Guid.Empty, d.DyeId));
 
                 var version = host.Send(new VersionQueryDto { SQLString = "SELECT * FROM Version" }).Single();
                 Assert.Equal(ZENVANIX.DataStorage_PCL.DataStorage.SchemaVersion, version.returnedRows.Single().Version);
