@@ -107,7 +107,7 @@ namespace ZENVANIX.DataStorage
 
             // A new grant only counts when this PC's identifier and this connection's address both
             // match and the connection is still pending. A repeated grant does not subscribe a
-            // second time.
+            // second time. Any other grant revokes this connection if it holds the store.
             if (dto.RemoteDataStoreId == dataStorageMode.Identifier && dto.LocationOfRemoteDataStore == LocalLocationListeningOn && State == ModeState.PendingReadWriteDataStorage) {
                 State = ModeState.ReadWriteDataStorage;
                 Log("DataStorageMode.ModeState.ReadWriteDataStorage is now set");
@@ -115,7 +115,7 @@ namespace ZENVANIX.DataStorage
                 ForwardAllDataStorageDtosToInstrument();
             } else if ((dto.RemoteDataStoreId != dataStorageMode.Identifier
                         ||dto.LocationOfRemoteDataStore != LocalLocationListeningOn)
-                       && dataStorageMode.State == DataStorageMode.ModeState.ReadWriteDataStorage) {
+                       && State == ModeState.ReadWriteDataStorage) {
                 Log("DataStorageMode.ModeState.PendingReadWriteDataStorage is now set");
                 State = ModeState.PendingReadWriteDataStorage;
                 RemoveRemoteRedirectionOfDataStorageDtosFromInstrument();
@@ -191,7 +191,7 @@ namespace ZENVANIX.DataStorage
             _threadControl = new CancellationTokenSource();
             _cancellationToken = _threadControl.Token;
             var taskId = Guid.NewGuid();
-            _sendRequestToBecomeRemoteDataStoreTasks.Add(taskId, Task.Run(() => SendRequestToBecomeRemoteDataStoreCommand(taskId), _cancellationToken));
+            lock (_sendRequestToBecomeRemoteDataStoreTasks) _sendRequestToBecomeRemoteDataStoreTasks.Add(taskId, Task.Run(() => SendRequestToBecomeRemoteDataStoreCommand(taskId), _cancellationToken));
         }
 
         private void SendRequestToBecomeRemoteDataStoreCommand(Guid taskId)
@@ -249,7 +249,7 @@ namespace ZENVANIX.DataStorage
                 }
             }
 
-            _sendRequestToBecomeRemoteDataStoreTasks.Remove(taskId);
+            lock (_sendRequestToBecomeRemoteDataStoreTasks) _sendRequestToBecomeRemoteDataStoreTasks.Remove(taskId);
         }
 
         private void VerifyLocalLocationListeningOnStillExists() {

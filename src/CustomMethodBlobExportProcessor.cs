@@ -84,7 +84,9 @@ namespace ZENVANIX.DataStorage
             {
                 builder.Append(_dataItem.BaselineCorrectionAbs.ToString("F3", ResourceCulture) + Seperator);  
             }
-            builder.Append(_dataItem.AnalysisWavelengthAbs.ToString("F3", ResourceCulture) + Seperator);
+            // As in the header, no analysis absorbance without an equation below 190 nm.
+            if (_dataItem.MethodParametersInfo.AnalysisEquation != null || _dataItem.MethodParametersInfo.AnalysisWavelength >= 190)
+                builder.Append(_dataItem.AnalysisWavelengthAbs.ToString("F3", ResourceCulture) + Seperator);
 
             // Each value stays 0 if ExtractElement does not set it, so a missing wavelength is
             // written as 0.000.
@@ -194,7 +196,7 @@ namespace ZENVANIX.DataStorage
                         + " nm"
                         + Seperator);
                     builder.Append(
-                        ZENVANIXStrings.ResourceManager.GetString("csvSlopingStartAbs", ResourceCulture)
+                        ZENVANIXStrings.ResourceManager.GetString("csvSlopingEndAbs", ResourceCulture)
                         + " "
                         + _dataItem.MethodParametersInfo.AnalysisCorrectionWavelengthTwo.ToString("F0")
                         + " nm"

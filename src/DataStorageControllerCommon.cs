@@ -2270,6 +2270,7 @@ namespace ZENVANIX.DataStorage
                     {
                         DataStorage_PCL.DataStorage.DbRepository[j].Db.Rollback();
                     }
+                    throw;
                 }
             }
 

@@ -78,11 +78,10 @@ namespace ZENVANIX.DataStorage
                 // The same diagnostics text is parsed a second time as a string map, to pick up
                 // the instrument fields that the results object does not carry.
                 var diagnosticsData = TypeSerializer.DeserializeFromString<Dictionary<string,string>>(json);
-                // Keys that are absent leave the field holding the value from an earlier call,
-                // because the fields are never reset.
-                if(diagnosticsData.ContainsKey("serialnumber"))_strSerialNumber = diagnosticsData["serialnumber"];
-                if (diagnosticsData.ContainsKey("firmwareversion")) _strFirmwareVersion = diagnosticsData["firmwareversion"];
-                if (diagnosticsData.ContainsKey("softwareversion")) _strSoftwareVersion = diagnosticsData["softwareversion"];
+                // Keys that are absent leave the field empty, not holding an earlier call's value.
+                _strSerialNumber = diagnosticsData.ContainsKey("serialnumber") ? diagnosticsData["serialnumber"] : null;
+                _strFirmwareVersion = diagnosticsData.ContainsKey("firmwareversion") ? diagnosticsData["firmwareversion"] : null;
+                _strSoftwareVersion = diagnosticsData.ContainsKey("softwareversion") ? diagnosticsData["softwareversion"] : null;
             }
 
             // Without an earlier single-argument call the sample time stays unset and its row is

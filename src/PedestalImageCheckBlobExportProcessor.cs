@@ -53,11 +53,11 @@ namespace ZENVANIX.DataStorage
 
             //Get Sample Time, SerialNumber, Software and Firmware for this measurement
             object result;
-            // If the blob has no "WorkflowArgs" entry, result stays null and is passed straight to
-            // the deserializer.
+            // If the blob has no "WorkflowArgs" entry, result stays null and the versions are
+            // looked up in an empty dictionary.
             measurement.Blob.TryGetValue("WorkflowArgs", out result);
             var resultsDictionary = (string) result;
-            var workingDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, object>>(resultsDictionary);
+            var workingDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, object>>(resultsDictionary) ?? new Dictionary<string, object>();
 
             // The stored value is taken as ticks and converted to local time, so the exported time
             // depends on the machine's time zone.

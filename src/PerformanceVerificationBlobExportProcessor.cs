@@ -80,9 +80,9 @@ namespace ZENVANIX.DataStorage
                 _pvData = MeasurementTableRowProcessor.GetPvResultListWithoutPassFaillMessage(resultsDictionary);
 
                 var workingDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(resultsDictionary);
-                if (workingDictionary.ContainsKey("serialnumber")) _strSerialNumber = workingDictionary["serialnumber"];
-                if (workingDictionary.ContainsKey("firmwareversion")) _strFirmwareVersion = workingDictionary["firmwareversion"];
-                if (workingDictionary.ContainsKey("softwareversion")) _strSoftwareVersion = workingDictionary["softwareversion"];
+                _strSerialNumber = workingDictionary.ContainsKey("serialnumber") ? workingDictionary["serialnumber"] : null;
+                _strFirmwareVersion = workingDictionary.ContainsKey("firmwareversion") ? workingDictionary["firmwareversion"] : null;
+                _strSoftwareVersion = workingDictionary.ContainsKey("softwareversion") ? workingDictionary["softwareversion"] : null;
             }
 
             if (_measurement != null)

@@ -21,9 +21,8 @@ namespace ZENVANIX.DataStorage
         private const string Dye2 = "dye2";
         ProteinDataInfo _dataInfo;
         /// <summary>
-        /// Keyed by Dye1 and Dye2 only. Entries start as the localized "DyeNone" name and are
-        /// overwritten per measurement but never reset, so a dye missing from one row keeps the
-        /// values of an earlier row processed by this same instance.
+        /// Keyed by Dye1 and Dye2 only. Each measurement resets both entries to the localized
+        /// "DyeNone" name before loading its own dyes.
         /// </summary>
         private Dictionary<string, DyeExportInfo> DyeExportResults { get; set;}
         /// <summary>
@@ -76,10 +75,11 @@ namespace ZENVANIX.DataStorage
         }
         /// <summary>
         /// Copies one dye's results only when its name is non-null; a null name leaves the entry
-        /// unchanged.
+        /// at "DyeNone".
         /// </summary>
         void LoadDyeNameIntoExportResult(string dyeNumber)
         {
+            DyeExportResults[dyeNumber] = new DyeExportInfo { Name = Resources.ZENVANIXStrings.ResourceManager.GetString("DyeNone", ResourceCulture) };
             var proteinsLabelsDataInfo = _dataInfo as ProteinsLabelsDataInfo;
             if (proteinsLabelsDataInfo != null)
             {
@@ -129,10 +129,9 @@ namespace ZENVANIX.DataStorage
             else
             {
                 units = dyeResult.Units.Replace("µ", "u");
-                // Conc uses the export culture; Abs below uses the thread's current culture at
-                // call time.
+                // Conc and Abs use the export culture.
                 conc = dyeResult.Conc.ToString("F3", ResourceCulture);
-                abs = dyeResult.Abs.ToString("F3");
+                abs = dyeResult.Abs.ToString("F3", ResourceCulture);
             }
 
             dyeResultString.Append(Seperator + dyeResult.Name.Replace("µ", "u") + Seperator + conc + " " + units + Seperator + abs);

@@ -25,7 +25,7 @@ namespace ZENVANIX.DataStorage
 
         /// <summary>
         /// Setting this wires everything up, so it must be set once, before any connection is
-        /// added; setting it again subscribes the network-change handler a second time.
+        /// added; the network-change handler is subscribed once, and Cleanup removes it.
         /// </summary>
         public IDtoProcessor DtoProcessor
         {
@@ -44,6 +44,7 @@ namespace ZENVANIX.DataStorage
                 _activeListeners.Subscribe(new Listener<ExperimentSetupDto>().Bind(ExperimentSetupHandler));                
                 _activeListeners.Subscribe(new Listener<RemoteRegistration.Controller.Dtos.SendErrorsDto>().Bind(SendErrorOccured));
 
+                NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
                 NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
 
                 // Hands the backend list provider to the shared variability holder so other code
@@ -151,7 +152,8 @@ namespace ZENVANIX.DataStorage
             }
 
             // LocalListeningOnAddresses is filled by MergeDbConnectionsWithLocalConnections; a
-            // response that arrives first finds it null and throws here.
+            // response that arrives first has no listening connections to update.
+            if (LocalListeningOnAddresses == null) return;
             foreach (string localListeningOnAddress in LocalListeningOnAddresses)
             {
                 if (!Connections.ContainsKey(localListeningOnAddress + dto.LocationTakingControlOf)) continue;
@@ -225,9 +227,9 @@ namespace ZENVANIX.DataStorage
                 // PhysicalAddress.ToString gives the hex digits without separators, so the WMI
                 // value has its colons removed before the two are compared.
                 var physicalId = _currentTetheredAdapter.GetPhysicalAddress().ToString().ToUpper();
-                ManagementClass nicClass = new ManagementClass("Win32_NetworkAdapter");
+                using ManagementClass nicClass = new ManagementClass("Win32_NetworkAdapter");
 
-                ManagementObjectCollection nicCollection = nicClass.GetInstances();
+                using ManagementObjectCollection nicCollection = nicClass.GetInstances();
 
                 foreach (var instance in nicCollection)
                 {
@@ -283,9 +285,9 @@ namespace ZENVANIX.DataStorage
 
                 var scope = new ManagementScope(@"\\.\ROOT\StandardCimv2");
                 var query = new ObjectQuery("SELECT * FROM MSFT_NetAdapter");
-                var searcher = new ManagementObjectSearcher(scope, query);
+                using var searcher = new ManagementObjectSearcher(scope, query);
 
-                ManagementObjectCollection tagCollection = searcher.Get();
+                using ManagementObjectCollection tagCollection = searcher.Get();
                 foreach (var instance in tagCollection)
                 {
                     if (_currentTetheredAdapter == null)
@@ -568,6 +570,7 @@ namespace ZENVANIX.DataStorage
         public void Cleanup()
         {
             _activeListeners?.Cleanup(); //For remote libraries and apps   
+            NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
 
             var connections = Connections.Values.ToArray();
             foreach (var connection in connections)                      

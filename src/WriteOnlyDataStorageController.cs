@@ -119,7 +119,7 @@ namespace ZENVANIX.DataStorage {
 
             // One delayed delete per experiment; repeated end notices while a delete is pending
             // are ignored.
-            if (!_endExperimentTasks.ContainsKey(dto.ExperimentId)) _endExperimentTasks.Add(dto.ExperimentId, Task.Run(() => DelayedDeleteOfExperiment(dto.ExperimentId), _cancellationToken));
+            lock (_endExperimentTasks) if (!_endExperimentTasks.ContainsKey(dto.ExperimentId)) _endExperimentTasks.Add(dto.ExperimentId, Task.Run(() => DelayedDeleteOfExperiment(dto.ExperimentId), _cancellationToken));
         }
 
         private void UnregisterOnFailedToSend(SendErrorsDto dto) {
@@ -149,9 +149,8 @@ namespace ZENVANIX.DataStorage {
                 Debug.WriteLine("EndExperimentDtoHandler() Exception: " + exception.Message);
                 _dtoProcessor?.Publish(new ExceptionDto(exception));
             }
-            // Runs on a pool thread and changes the dictionary without a lock, while the handler
-            // may add to it at the same time.
-            _endExperimentTasks.Remove(experimentId);
+            // Runs on a pool thread while the handler may add to the dictionary, so both lock it.
+            lock (_endExperimentTasks) _endExperimentTasks.Remove(experimentId);
         }
 
         /// <summary>

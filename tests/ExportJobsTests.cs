@@ -104,6 +104,9 @@ namespace DataStorage.Tests
                     "A600=0.750|Abs=0.760|Cells/mL=1200000.00");
                 check("Customs", "Mine", e => Store(host, e, "Customs^Mine", "CU", CustomQuant, CustomParams),
                     "Conc mg/mL=3.210|F1 uM=4.560|Baseline Abs 340 nm=0.015|Analysis Abs 280 nm=0.654|Single Point Correction Abs 260 nm=0.500");
+                // Below 190 nm the analysis absorbance has no column, in the line as in the header.
+                check("Customs", "Mine", e => Store(host, e, "Customs^Mine", "CU", CustomQuant, CustomParams.Replace(":280", ":180")),
+                    "Baseline Abs 340 nm=0.015|Single Point Correction Abs 260 nm=0.500");
                 check("Chemometrics", "Sugars", e => Store(host, e, "Chemometrics^Sugars", "CH", "{\"QuantComponentResultsList\":[{\"Result\":1.234},{\"Result\":5.6789}]}",
                     Params("ChemometricMethod", "{\"IsValid\":true,\"QuantComponentList\":[{\"ComponentName\":\"Glucose\",\"Units\":\"mg/mL\",\"DecimalPoints\":2},{\"ComponentName\":\"Fructose\",\"DecimalPoints\":3}]}")),
                     "Glucose(mg/mL)=1.23|Fructose=5.679");
@@ -119,6 +122,17 @@ namespace DataStorage.Tests
                 var listed = Excel(host, kineticsId, "Kinetics", "K", "MeasurementIdList=[" + first + "]");
                 Assert.Equal(2, listed.Count);
                 Assert.Equal("0.498", Cell(listed, "A260"));
+
+                // A labels sample without a second dye after one with it; UV-Vis samples whose wavelength list is empty.
+                var labelsId = Guid.NewGuid();
+                Store(host, labelsId, "ProteinsAndLabels^IgG", "PL1", "{\"Dye2Abs\":0.33}", "ApplicationSubType=IgG", Dye1, Dye1.Replace("Cy3", "Cy5"));
+                Store(host, labelsId, "ProteinsAndLabels^IgG", "PL2", "{}", "ApplicationSubType=IgG", Dye1);
+                var labels = Excel(host, labelsId, "ProteinsAndLabels", "IgG");
+                Assert.Equal("None|", Cell(labels, "Dye 2") + "|" + Cell(labels, "Dye 2 Abs"));
+                var uvVisId = Guid.NewGuid();
+                Store(host, uvVisId, "UVVis^UVVis", "UV1", null, "uvvislist=");
+                Store(host, uvVisId, "UVVis^UVVis", "UV2", null, "uvvislist=");
+                Assert.Equal(3, Excel(host, uvVisId, "UVVis", "UVVis").Count);
             }
         }
 
@@ -144,6 +158,14 @@ namespace DataStorage.Tests
                 Assert.DoesNotContain("passed", pv);
                 report("DiagnosticsCamera", null, "{\"CompletionCode\":\"BrokenColumnDetected\",\"Sharpness\":12.345,\"SharpnessMin\":5,\"GrayscaleBackgroundAverage\":101.5,\"BackgroundExposureMin\":80,\"BackgroundExposureMax\":160,\"NumberOfDetectedHorizontalEdges\":2,\"EdgeMin\":2}",
                     new[] { "Software Version\t2.1", "Empty Column Detection\tPass\tPass", "Sharpness\t12.35\t> 5", "Background Exposure\t101.5\t80 - 160", "Edge Detection\t2\t2" });
+
+                // A camera check stored without workflow arguments.
+                var camera = StartTests.Sample(Guid.NewGuid());
+                camera.AppType = "Diagnostics^DiagnosticsCamera";
+                camera.WorkflowArgs = null;
+                var cameraId = host.Send(camera).Single().MeasurementId;
+                host.Send(new MeasurementDto { ExperimentId = camera.ExperimentId, MeasurementId = cameraId, DiagnosticsImageData = "{\"CompletionCode\":\"Success\",\"Sharpness\":12.345}" });
+                Assert.Contains("Sharpness\t12.35", Excel(host, camera.ExperimentId, "Diagnostics", "DiagnosticsCamera").Single());
             }
         }
 
@@ -178,6 +200,20 @@ namespace DataStorage.Tests
                 Assert.True(host.Send(new RunSqlScriptDto { ScriptFileToRun = file }).Single().ScriptStatus);
                 Assert.Equal(script, Export(host, experimentId, "ExportAsSqlScript")["ExportAsSqlScript"]);
                 Assert.Equal(excel, Excel(host, experimentId, "Customs", "Mine"));
+
+                // A concentration goes into the script with a decimal point in any culture.
+                var ticks = "','" + new DateTime(2024, 5, 1, 10, 0, 0).Ticks + "','";
+                Assert.True(host.Send(new RunSqlScriptDto { ScriptFileToRun = WriteScript(new[] { script[0].Replace("','0" + ticks, "','1.5" + ticks) }) }).Single().ScriptStatus);
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try
+                {
+                    Assert.Contains("','1.5" + ticks, string.Concat(Export(host, experimentId, "ExportAsSqlScript")["ExportAsSqlScript"]));
+                }
+                finally
+                {
+                    System.Globalization.CultureInfo.CurrentCulture = culture;
+                }
             }
         }
 

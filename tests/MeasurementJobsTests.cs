@@ -281,5 +281,18 @@ namespace DataStorage.Tests
                 again.Cleanup();
             }
         }
+
+        [Fact]
+        public void MassDeleteThatFailsKeepsEverythingAndIsNotAnswered()
+        {
+            using (var host = new TestHost())
+            {
+                Store(host, C, "G");
+                host.Send(new GroupDataQueryDto { SQLString = "ALTER TABLE Groups RENAME TO GroupsAside" });
+                Assert.ThrowsAny<Exception>(() => host.Send(new DeleteExperimentDto { StartDate = 0, EndDate = Max }));
+                Assert.DoesNotContain(host.Published.OfType<NewDataDto>(), n => n.ActionName == "DeleteExperiment");
+                Assert.Single(Rows(host, C));
+            }
+        }
     }
 }

@@ -248,6 +248,12 @@ namespace DataStorage.Tests
                 Grant(host, instrument.Location, Guid.Empty, "<Connection Failed Metadata>");
                 Assert.Equal(Connection.ModeState.PendingReadWriteDataStorage, connection.State);
                 Assert.Equal(new[] { Subscribe, Unsubscribe, Subscribe, Unsubscribe }, instrument.Paths);
+
+                // Another store's grant revokes this one also where the local store is write-only.
+                Grant(host, instrument.Location);
+                StoreMode.State = DataStorageMode.ModeState.WriteOnlyDataStorage;
+                Grant(host, instrument.Location, Guid.NewGuid());
+                Assert.Equal(Connection.ModeState.PendingReadWriteDataStorage, connection.State);
             }
         }
 
@@ -274,6 +280,9 @@ namespace DataStorage.Tests
             {
                 var tether = new Connection(Rw.TetheredConnection);
                 Rw.Connections[tether.LocalLocationListeningOn + tether.LocationTakingControlOf] = tether;
+                // A response before any instrument list has been read.
+                Rw.LocalListeningOnAddresses = null;
+                Grant(host, tether.LocationTakingControlOf, Guid.NewGuid(), tether.LocalLocationListeningOn);
                 Rw.MergeDbConnectionsWithLocalConnections(new[] { new InstrumentConnectionInfo { StrFormattedIpAddress = OtherPc, Enabled = true, PcDescription = "Lab PC" } });
                 Assert.Equal(ZENVANIXStrings.strTetheredPC, tether.Name);
 

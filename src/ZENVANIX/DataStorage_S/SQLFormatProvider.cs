@@ -61,10 +61,10 @@ namespace ZENVANIX.DataStorage_S {
         }
         
         private string HandleOtherFormats(string format, object arg) {
-            // Numbers and dates are formatted with the current culture. A null argument becomes an
-            // empty string.
+            // Numbers and dates are formatted with the invariant culture, so SQL always gets a
+            // decimal point. A null argument becomes an empty string.
             if (arg is IFormattable)
-                return ((IFormattable)arg).ToString(format, CultureInfo.CurrentCulture);
+                return ((IFormattable)arg).ToString(format, CultureInfo.InvariantCulture);
             else if (arg != null)
                 return arg.ToString();
             else return string.Empty;

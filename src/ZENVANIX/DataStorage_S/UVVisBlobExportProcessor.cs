@@ -139,9 +139,8 @@ namespace ZENVANIX.DataStorage_S {
                 if (mxs != null) {
                     if (mxs.ContainsKey("uvvislist")) {
                         List<int> uvvislist =  TypeSerializer.DeserializeFromString<List<int>>(mxs["uvvislist"]);
-                        // Assigned before the null check. If the list fails to deserialize, the
-                        // data rows then see a null list.
-                        wavelengths = uvvislist;
+                        // If the list fails to deserialize, the data rows get no wavelength columns.
+                        wavelengths = uvvislist ?? new List<int>();
                         if (uvvislist != null) {
                             foreach (int wavelength in uvvislist) {
                                 sb.Append(wavelength.ToString(CultureInfo.CurrentCulture) + " " + ZENVANIX.Resources.ZENVANIXStrings.ResourceManager.GetString("strNm"));
