@@ -172,12 +172,12 @@ namespace ZENVANIX.DataStorage
             // for each GroupData (dye,protein,replicate,stanadard etc). Note that 
             // measurement can itself be a dye,protein,replicate,stanadard etc. Such measurementd
             // will have some special information stored in the GroupsData table. 
-            var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindex].Search("SELECT * FROM Groups WHERE MeasurementId='" + measurementId + "'", new object[0]);
+            var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindex].Search("SELECT * FROM Groups WHERE MeasurementId='" + measurementId + "'", new object[0]);
             foreach (GroupsTableRow row in grows)
             {
                 var groupdataId = row.GroupDataId;
 
-                DataStorage_PCL.DataStorage.GroupTableOperations2[dbindex].Delete(row);
+                DataStorage_PCL.DataStorage.GroupsTableOperations[dbindex].Delete(row);
                 if (groupdataId == Guid.Empty)
                 {
                     continue;
@@ -185,7 +185,7 @@ namespace ZENVANIX.DataStorage
 
                 // If its a dye, protein, replicate then probably multiple measurements are linked to the
                 // same GroupData row. Thus we only want to delete the GroupData if all the measurements are gone.
-                var count = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindex].GetCount("SELECT COUNT(_id) FROM Groups WHERE GroupDataId='" + groupdataId + "'");
+                var count = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindex].GetCount("SELECT COUNT(_id) FROM Groups WHERE GroupDataId='" + groupdataId + "'");
                 if (count == 0)
                 {
                     var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindex].Search("SELECT * FROM GroupData WHERE _id='" + groupdataId + "'", new object[0]);
@@ -933,7 +933,7 @@ namespace ZENVANIX.DataStorage
                     var replicateId = (string)m.ExtraSettings["ReplicateId"];
                     var newconcentration = m.ExtraSettings["Concentration"].ToString();
                     // The replicateId is the same as the groupId of the replicate
-                    var replicategrowrows = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindex].Search("SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(replicateId) + "'", new object[0]);
+                    var replicategrowrows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindex].Search("SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(replicateId) + "'", new object[0]);
                     foreach (GroupsTableRow grow in replicategrowrows)
                     {
                         var mid = grow.MeasurementId;
@@ -943,12 +943,12 @@ namespace ZENVANIX.DataStorage
                         }
 
                         // The GroupKey is STANDARD for all standards
-                        var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindex].Search("SELECT * FROM Groups WHERE MeasurementId='" + mid + "' AND GroupKey LIKE '%STANDARD%'", new object[0]);
+                        var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindex].Search("SELECT * FROM Groups WHERE MeasurementId='" + mid + "' AND GroupKey LIKE '%STANDARD%'", new object[0]);
 
                         foreach (GroupsTableRow row in grows)
                         {
                             row.ItemSpecificData = newconcentration;
-                            DataStorage_PCL.DataStorage.GroupTableOperations2[dbindex].Update(row);
+                            DataStorage_PCL.DataStorage.GroupsTableOperations[dbindex].Update(row);
                             // For every measurement the workflow args store the concentration as well. So we need to update workflowargs.
                             // The measurement has the workflow arg containing replicate id . Since we know this measurement we can
                             // the query for the entire measurement that has this id and update its workflow args
@@ -965,7 +965,7 @@ namespace ZENVANIX.DataStorage
                     var pairs = (string)m.ExtraSettings["AbsConcPairsDataVector"];
                     var rs = m.ExtraSettings["R2Value"].ToString();
 
-                    var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindex].Search("SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(standardId) + "' AND GroupKey LIKE '%STANDARD%'", new object[0]);
+                    var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindex].Search("SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(standardId) + "' AND GroupKey LIKE '%STANDARD%'", new object[0]);
                     if (grows.Count > 0)
                     {
                         var gdataid = grows[0].GroupDataId;
@@ -1045,7 +1045,7 @@ namespace ZENVANIX.DataStorage
                     var mname = m.ExtraSettings["MethodName"].ToString();
                     var mdescription = m.ExtraSettings["MethodDescription"].ToString();
 
-                    var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[0].Search("SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(GroupId) + "' AND GroupKey LIKE '%KINETICS%'", new object[0]);
+                    var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[0].Search("SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(GroupId) + "' AND GroupKey LIKE '%KINETICS%'", new object[0]);
                     if (grows.Count > 0)
                     {
                         var mData = new Dictionary<string, string>();
@@ -1054,7 +1054,7 @@ namespace ZENVANIX.DataStorage
                         foreach (var grow in grows)
                         {
                             grow.ItemSpecificData = TypeSerializer.SerializeToString(mData);
-                            DataStorage_PCL.DataStorage.GroupTableOperations2[0].Update(grow);
+                            DataStorage_PCL.DataStorage.GroupsTableOperations[0].Update(grow);
                         }
                         var gdataid = grows[0].GroupDataId;
                         var gdatarows = DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Search("SELECT * FROM GroupData WHERE _id='" + gdataid + "'", new object[0]);
@@ -1080,11 +1080,11 @@ namespace ZENVANIX.DataStorage
                 for (int i = 0; i < DataStorage_PCL.DataStorage.ShardArraySize; ++i)
                 {
                     var qry = "SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(replicateId) + "'";
-                    var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[i].Search(qry, new object[0]);
+                    var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[i].Search(qry, new object[0]);
                     foreach (var grow in grows)
                     {
                         var mid = grow.MeasurementId.ToString();
-                        DataStorage_PCL.DataStorage.GroupTableOperations2[i].Delete(grow);
+                        DataStorage_PCL.DataStorage.GroupsTableOperations[i].Delete(grow);
                         DeleteMeasurementFromDB(mid, i);
                     }
                 }
@@ -1102,7 +1102,7 @@ namespace ZENVANIX.DataStorage
                     // Note that GroupData is not a unique row. Hence many measurements can have the same GroupDataRow. Thus the GroupDataRow
                     // should be only deleted if usage becomes 0.
                     var qry = "SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(stdgroupId) + "'";
-                    var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[i].Search(qry, new object[0]);
+                    var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[i].Search(qry, new object[0]);
                     foreach (var grow in grows)
                     {
                         var gid = grow.GroupDataId;
@@ -1125,7 +1125,7 @@ namespace ZENVANIX.DataStorage
                 if (m.ExtraSettings.ContainsKey("MethodId"))
                     methodId = (string)m.ExtraSettings["MethodId"];
                 var qry = "SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(methodId) + "'";
-                var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[0].Search(qry, new object[0]);
+                var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[0].Search(qry, new object[0]);
                 // Note that GroupData is not a unique row. Hence many measurements can have the same GroupDataRow. Thus the GroupDataRow
                 // should be only deleted if usage becomes 0.
                 foreach (var grow in grows)
@@ -1137,7 +1137,7 @@ namespace ZENVANIX.DataStorage
                     {
                         DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Delete(grow2);
                     }
-                    DataStorage_PCL.DataStorage.GroupTableOperations2[0].Delete(grow);
+                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(grow);
                 }
                 m.Mode = Mode.Processed;
                 _dataStorageMode.Publish(m);
@@ -1148,7 +1148,7 @@ namespace ZENVANIX.DataStorage
                 if (m.ExtraSettings.ContainsKey("MethodId"))
                     methodId = (string)m.ExtraSettings["MethodId"];
                 var qry = "SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(methodId) + "'";
-                var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[0].Search(qry, new object[0]);
+                var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[0].Search(qry, new object[0]);
                 // Note that GroupData is not a unique row. Hence many measurements can have the same GroupDataRow. Thus the GroupDataRow
                 // should be only deleted if usage becomes 0.
                 foreach (var grow in grows)
@@ -1160,7 +1160,7 @@ namespace ZENVANIX.DataStorage
                     {
                         DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Delete(grow2);
                     }
-                    DataStorage_PCL.DataStorage.GroupTableOperations2[0].Delete(grow);
+                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(grow);
                 }
                 m.Mode = Mode.Processed;
                 _dataStorageMode.Publish(m);
@@ -1289,7 +1289,7 @@ namespace ZENVANIX.DataStorage
                 }
                 else if (m.GetDyesOnly)
                 {
-                    var DyeList = DataStorage_PCL.DataStorage.GroupTableOperations2[0].GetDyes();
+                    var DyeList = DataStorage_PCL.DataStorage.GroupsTableOperations[0].GetDyes();
                     var returnedDyes = new List<DyeInfo>();
                     foreach (GroupJoined row in DyeList)
                     {
@@ -1314,7 +1314,7 @@ namespace ZENVANIX.DataStorage
                 }
                 else if (m.GetProteinTypesOnly)
                 {
-                    var ProteinList = DataStorage_PCL.DataStorage.GroupTableOperations2[0].GetProteins();
+                    var ProteinList = DataStorage_PCL.DataStorage.GroupsTableOperations[0].GetProteins();
                     var returnedproteins = new List<ProteinType>();
                     foreach (GroupJoined row in ProteinList)
                     {
@@ -1508,7 +1508,7 @@ namespace ZENVANIX.DataStorage
                         {
                             if (m.RawReturnedRows == null)
                                 m.RawReturnedRows = new List<GroupsTableRow>();
-                            m.RawReturnedRows.AddRange(DataStorage_PCL.DataStorage.GroupTableOperations2[i].Search(sqlString, new object[0]));
+                            m.RawReturnedRows.AddRange(DataStorage_PCL.DataStorage.GroupsTableOperations[i].Search(sqlString, new object[0]));
                         }
                         else
                         {
@@ -1913,10 +1913,10 @@ namespace ZENVANIX.DataStorage
                                 grpDataOps[0].Delete(dbRow);
 
                                 qry = "SELECT * FROM Groups WHERE GroupDataId='" + DyeInfo.DyeId.ToString() + "'";
-                                var grpOps = DataStorage_PCL.DataStorage.GroupTableOperations2[0].Search(qry, new object[0]);
+                                var grpOps = DataStorage_PCL.DataStorage.GroupsTableOperations[0].Search(qry, new object[0]);
                                 if (grpOps != null && grpOps.Count > 0)
                                 {
-                                    DataStorage_PCL.DataStorage.GroupTableOperations2[0].Delete(grpOps[0]);
+                                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(grpOps[0]);
                                 }
                             }
                         }
@@ -1936,7 +1936,7 @@ namespace ZENVANIX.DataStorage
                         GroupDataId = grpDataRow.Id,
                         GroupKey = "DYE/" + DyeInfo.Name
                     };
-                    DataStorage_PCL.DataStorage.GroupTableOperations2[0].Write(gr);
+                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Write(gr);
                 }
 
                 temp.Mode = Mode.Processed;
@@ -1967,10 +1967,10 @@ namespace ZENVANIX.DataStorage
                                 grpDataOps[0].Delete(dbRow);
 
                                 qry = "SELECT * FROM Groups WHERE GroupDataId='" + proteinTypeId + "'";
-                                var grpOps = DataStorage_PCL.DataStorage.GroupTableOperations2[0].Search(qry, new object[0]);
+                                var grpOps = DataStorage_PCL.DataStorage.GroupsTableOperations[0].Search(qry, new object[0]);
                                 if (grpOps != null && grpOps.Count > 0)
                                 {
-                                    DataStorage_PCL.DataStorage.GroupTableOperations2[0].Delete(grpOps[0]);
+                                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(grpOps[0]);
                                 }
                             }
                         }
@@ -1990,7 +1990,7 @@ namespace ZENVANIX.DataStorage
                         GroupDataId = grpDataRow.Id,
                         GroupKey = "PROTEIN/" + ProteinType.proteinName
                     };
-                    DataStorage_PCL.DataStorage.GroupTableOperations2[0].Write(gr);
+                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Write(gr);
                 }
 
                 temp.Mode = Mode.Processed;
@@ -2004,7 +2004,7 @@ namespace ZENVANIX.DataStorage
                     //  Replicate can be searched foor and used in local experiments. Thus we need to update the 
                     // group data as well as the all ids even when the 
 
-                    GroupTableOps2[] ops3 = DataStorage_PCL.DataStorage.GroupTableOperations2;
+                    GroupsTableOps[] ops3 = DataStorage_PCL.DataStorage.GroupsTableOperations;
                     var replicategrow = new GroupsTableRow
                     {
                         GroupDataId = Guid.Empty,
@@ -2028,7 +2028,7 @@ namespace ZENVANIX.DataStorage
                         return;
                     var dbindexCustomMethd = 0;
                     var qry = "SELECT * FROM Groups WHERE Groups.GroupId='" + temp.GroupIdGuid + "'";
-                    IReadOnlyList<GroupsTableRow> grows = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindexCustomMethd].Search(qry, new object[0]);
+                    IReadOnlyList<GroupsTableRow> grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
                     qry = "SELECT GroupData._id,GroupData.BlobData FROM GroupData JOIN Groups ON GroupData._id = Groups.GroupDataId AND Groups.GroupKey='CUSTOMMETHODWITHFORMULA' AND Groups.GroupId='" + temp.GroupIdGuid + "'";
                     var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
                     AddGroupDataAndGroup(grows2, grows, temp, dbindexCustomMethd);
@@ -2039,7 +2039,7 @@ namespace ZENVANIX.DataStorage
                         return;
                     var dbindexCustomMethd = 0;
                     var qry = "SELECT * FROM Groups WHERE Groups.GroupId='" + temp.GroupIdGuid + "'";
-                    IReadOnlyList<GroupsTableRow> grows = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindexCustomMethd].Search(qry, new object[0]);
+                    IReadOnlyList<GroupsTableRow> grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
                     qry = "SELECT GroupData._id,GroupData.BlobData FROM GroupData JOIN Groups ON GroupData._id = Groups.GroupDataId AND Groups.GroupKey='CUSTOMMETHODWITHSTANDARD' AND Groups.GroupId='" + temp.GroupIdGuid + "'";
                     var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
                     AddGroupDataAndGroup(grows2, grows, temp, dbindexCustomMethd);
@@ -2050,7 +2050,7 @@ namespace ZENVANIX.DataStorage
                         return;
                     var dbindexChemoMethd = 0;
                     var qry = "SELECT * FROM Groups WHERE Groups.GroupId='" + temp.GroupIdGuid + "'";
-                    IReadOnlyList<GroupsTableRow> grows = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindexChemoMethd].Search(qry, new object[0]);
+                    IReadOnlyList<GroupsTableRow> grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindexChemoMethd].Search(qry, new object[0]);
                     qry = "SELECT GroupData._id,GroupData.BlobData FROM GroupData JOIN Groups ON GroupData._id = Groups.GroupDataId AND Groups.GroupKey='CHEMOMETRICMETHOD' AND Groups.GroupId='" + temp.GroupIdGuid + "'";
                     var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexChemoMethd].Search(qry, new object[0]);
                     AddGroupDataAndGroup(grows2, grows, temp, dbindexChemoMethd);
@@ -2082,7 +2082,7 @@ namespace ZENVANIX.DataStorage
                     var dbindexKineticsMethd = 0;
 
                     var qry = "SELECT * FROM Groups WHERE Groups.GroupId='" + temp.GroupIdGuid + "'";
-                    var grows = DataStorage_PCL.DataStorage.GroupTableOperations2[dbindexKineticsMethd].Search(qry, new object[0]);
+                    var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindexKineticsMethd].Search(qry, new object[0]);
 
                     qry = "SELECT GroupData._id,GroupData.BlobData FROM GroupData JOIN Groups ON GroupData._id = Groups.GroupDataId AND Groups.GroupKey='KINETICS' AND Groups.GroupId='" + temp.GroupIdGuid + "'";
                     var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexKineticsMethd].Search(qry, new object[0]);
@@ -2123,7 +2123,7 @@ namespace ZENVANIX.DataStorage
             {
                 var row = grouprows[0];
                 row.ItemSpecificData = queryDto.ItemSpecificData;
-                DataStorage_PCL.DataStorage.GroupTableOperations2[index].Update(row);
+                DataStorage_PCL.DataStorage.GroupsTableOperations[index].Update(row);
             }
             else
             {
@@ -2135,7 +2135,7 @@ namespace ZENVANIX.DataStorage
                     ItemSpecificData = queryDto.ItemSpecificData,
                     GroupDataId = grouprow.Id
                 };
-                DataStorage_PCL.DataStorage.GroupTableOperations2[index].Write(row);
+                DataStorage_PCL.DataStorage.GroupsTableOperations[index].Write(row);
             }
         }
 
@@ -2297,7 +2297,7 @@ namespace ZENVANIX.DataStorage
             DataStorage_PCL.DataStorage.GroupDataTableOperations[hashId].Search(sqlString, new object[0]);
 
             sqlString = "DELETE FROM Groups WHERE MeasurementId IN (SELECT _id FROM Measurement WHERE ExperimentId='" + expid + "')";
-            DataStorage_PCL.DataStorage.GroupTableOperations2[hashId].Search(sqlString, new object[0]);
+            DataStorage_PCL.DataStorage.GroupsTableOperations[hashId].Search(sqlString, new object[0]);
 
             sqlString = "DELETE FROM Measurement WHERE _id IN (SELECT _id FROM Measurement WHERE ExperimentId='" + expid + "')";
             DataStorage_PCL.DataStorage.MeasurementInfoOperations[hashId].Search(sqlString, new object[0]);
@@ -2692,7 +2692,7 @@ namespace ZENVANIX.DataStorage
         #endregion
         private void AddSystemDyes()
         {
-            GroupTableOps2[] ops = DataStorage_PCL.DataStorage.GroupTableOperations2;
+            GroupsTableOps[] ops = DataStorage_PCL.DataStorage.GroupsTableOperations;
             var DyeList = ops[0].GetDyes();
             if (DyeList.Count != 0)
                 return;

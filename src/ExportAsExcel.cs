@@ -243,7 +243,7 @@ namespace ZENVANIX.DataStorage
 
             for (int i = 0; i < DataStorage.ShardArraySize; i++)
             {
-                var list = DataStorage.GroupTableOperations2[i].Search("SELECT * FROM Groups WHERE MeasurementId='" + measurementId + "'");
+                var list = DataStorage.GroupsTableOperations[i].Search("SELECT * FROM Groups WHERE MeasurementId='" + measurementId + "'");
                 groupList.AddRange(list);
             }
 

@@ -131,7 +131,7 @@ namespace ZENVANIX.DataStorage
                 var groups = new List<GroupsTableRow>();
                 for (var shardIndex = 0; shardIndex < DataStorage.ShardArraySize; shardIndex++)
                 {
-                    var tempGroups = DataStorage.GroupTableOperations2[shardIndex].Search("SELECT * FROM Groups WHERE MeasurementId='" + measurementId.ToString() + "'");
+                    var tempGroups = DataStorage.GroupsTableOperations[shardIndex].Search("SELECT * FROM Groups WHERE MeasurementId='" + measurementId.ToString() + "'");
                     groups.AddRange(tempGroups);
                 }
                 const string insertStatement = "INSERT OR REPLACE INTO Groups (_id, GroupDataId, GroupId, GroupKey, ItemSpecificData, MeasurementId) VALUES ('{0}','{1}','{2}','{3}','{4}','{5}');\n";

@@ -61,7 +61,7 @@ namespace ZENVANIX.DataStorage
             var groupId = new Guid(groupIdObj.ToString());
             _sqlScript = new Queue<string>();
 
-            var groupList = DataStorage.GroupTableOperations2[0].Search("SELECT * FROM Groups WHERE GroupId='" + groupId + "'");
+            var groupList = DataStorage.GroupsTableOperations[0].Search("SELECT * FROM Groups WHERE GroupId='" + groupId + "'");
             var idList = new Queue<Guid>();
             var ormSerializer = new CustomOrmSerializer();
             foreach (var groupData in groupList)

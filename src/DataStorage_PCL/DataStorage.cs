@@ -32,7 +32,7 @@ namespace ZENVANIX.DataStorage_PCL
 
         public static GroupTableOps[] GroupTableOperations { get; private set; }
 
-        public static GroupTableOps2[] GroupTableOperations2 { get; private set; }
+        public static GroupsTableOps[] GroupsTableOperations { get; private set; }
 
         public static GroupDataTableOps[] GroupDataTableOperations { get; private set; }
 
@@ -53,7 +53,7 @@ namespace ZENVANIX.DataStorage_PCL
             MeasurementInfoOperations = new MeasurementTableOps[numberOfShards];
             TagInfoOperations = new TagTableOps[numberOfShards];
             GroupTableOperations = new GroupTableOps[numberOfShards];
-            GroupTableOperations2 = new GroupTableOps2[numberOfShards];
+            GroupsTableOperations = new GroupsTableOps[numberOfShards];
             GroupDataTableOperations = new GroupDataTableOps[numberOfShards];
             ExperimentSetupTableOperations = new ExperimentSetupTableOps[numberOfShards];
             VersionTableOperations = new VersionTableOps[numberOfShards];
@@ -65,7 +65,7 @@ namespace ZENVANIX.DataStorage_PCL
                 MeasurementInfoOperations[i] = new MeasurementTableOps(db, sizeEnforcer);
                 TagInfoOperations[i] = new TagTableOps(db, sizeEnforcer);
                 GroupTableOperations[i] = new GroupTableOps(db);
-                GroupTableOperations2[i] = new GroupTableOps2(db, sizeEnforcer);
+                GroupsTableOperations[i] = new GroupsTableOps(db, sizeEnforcer);
                 GroupDataTableOperations[i] = new GroupDataTableOps(db, sizeEnforcer);
                 ExperimentSetupTableOperations[i] = new ExperimentSetupTableOps(db, sizeEnforcer);
                 VersionTableOperations[i] = new VersionTableOps(db);

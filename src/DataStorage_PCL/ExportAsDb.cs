@@ -40,7 +40,7 @@ namespace ZENVANIX.DataStorage_PCL
                         {
                             target.InsertOrReplace(tag);
                         }
-                        foreach (var group in FromAllShards(i => DataStorage.GroupTableOperations2[i].Search("SELECT * FROM Groups WHERE MeasurementId = @p0", measurement.Id)))
+                        foreach (var group in FromAllShards(i => DataStorage.GroupsTableOperations[i].Search("SELECT * FROM Groups WHERE MeasurementId = @p0", measurement.Id)))
                         {
                             target.InsertOrReplace(group);
                             foreach (var groupData in FromAllShards(i => DataStorage.GroupDataTableOperations[i].Search("SELECT * FROM GroupData WHERE _id = @p0", group.GroupDataId)))

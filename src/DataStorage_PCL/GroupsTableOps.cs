@@ -7,9 +7,9 @@ namespace ZENVANIX.DataStorage_PCL
     /// <summary>
     /// The Groups table, and the dyes and proteins kept in it.
     /// </summary>
-    public class GroupTableOps2 : TableOps<GroupsTableRow>
+    public class GroupsTableOps : TableOps<GroupsTableRow>
     {
-        public GroupTableOps2(SQLiteConnection db, ISizeEnforce sizeEnforcer)
+        public GroupsTableOps(SQLiteConnection db, ISizeEnforce sizeEnforcer)
             : base(db, sizeEnforcer)
         {
         }
