@@ -198,7 +198,7 @@ namespace ZENVANIX.DataStorage
         {
             // Waits up to 30 s before the first pulse, and returns early if the loop is cancelled.
             _cancellationToken.WaitHandle.WaitOne(30000);
-            int i = 0;
+            int failedTetherChecks = 0;
             int sendTime = SendRequestToBecomeRemoteDataStoreTime;
 
             while (!_cancellationToken.IsCancellationRequested)
@@ -212,7 +212,7 @@ namespace ZENVANIX.DataStorage
                                                             SendRequestToBecomeRemoteDataStoreTime;
                 VerifyLocalLocationListeningOnStillExists();
                 if (IsInstrumentTethered()) {
-                    i = 0;
+                    failedTetherChecks = 0;
                     RemoteRegistrationWhilePending();
 
                     var dataStorageMode = DataStorageModeSingleton.Instance.DataStorageMode;
@@ -234,7 +234,7 @@ namespace ZENVANIX.DataStorage
                     // After 15 failed checks in a row, a single failure response is published. The
                     // counter keeps rising afterwards, so it is not sent again until a check
                     // succeeds.
-                    if (i == 15) {
+                    if (failedTetherChecks == 15) {
                         DtoProcessor.Publish(new RemoteDataStoreDto() {
                             RemoteDataStoreId = Guid.Empty,
                             Mode = Mode.REPLAY,
@@ -245,7 +245,7 @@ namespace ZENVANIX.DataStorage
                         });
                         Log("Pulsing: Sent Internal Response <Connection Failed Metadata>");
                     }
-                    ++i;
+                    ++failedTetherChecks;
                 }
             }
 

@@ -188,10 +188,10 @@ namespace ZENVANIX.DataStorage
                 var count = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindex].GetCount("SELECT COUNT(_id) FROM Groups WHERE GroupDataId='" + groupdataId + "'");
                 if (count == 0)
                 {
-                    var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindex].Search("SELECT * FROM GroupData WHERE _id='" + groupdataId + "'", new object[0]);
-                    foreach (GroupDataTableRow grow2 in grows2)
+                    var groupDataRows = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindex].Search("SELECT * FROM GroupData WHERE _id='" + groupdataId + "'", new object[0]);
+                    foreach (GroupDataTableRow groupDataRow in groupDataRows)
                     {
-                        DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindex].Delete(grow2);
+                        DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindex].Delete(groupDataRow);
                     }
                 }
 
@@ -219,9 +219,9 @@ namespace ZENVANIX.DataStorage
 
                 if (_appContext != null)
                 {
-                    _appContext.AppObjectList.TryGetValue("Framework", out object fi);
+                    _appContext.AppObjectList.TryGetValue("Framework", out object frameworkObject);
 
-                    frameworkImp = fi as FrameworkImp;
+                    frameworkImp = frameworkObject as FrameworkImp;
                 }
 
                 return frameworkImp ?? throw new Exception("Framework object now found in AppContext");
@@ -435,8 +435,8 @@ namespace ZENVANIX.DataStorage
                             if (methodParams.ContainsKey("ChemometricMethod_Params"))
                             {
                                 var paramsString = methodParams["ChemometricMethod_Params"] as string;
-                                var cmd = TypeSerializer.DeserializeFromString<ChemometricMethodParametersInfo>(paramsString);
-                                methodParams["ChemometricMethod_Params"] = TypeSerializer.SerializeToString(cmd);
+                                var parametersInfo = TypeSerializer.DeserializeFromString<ChemometricMethodParametersInfo>(paramsString);
+                                methodParams["ChemometricMethod_Params"] = TypeSerializer.SerializeToString(parametersInfo);
                                 m.WorkflowArgs["MethodParams"] = JsonSerializer.SerializeToString(methodParams);
                             }
                         }
@@ -460,11 +460,9 @@ namespace ZENVANIX.DataStorage
                     Tags = m.Tags
                 };
 
-                var op = DataStorage_PCL.DataStorage.MeasurementInfoOperations[dbindex];
-                op.Write(measurementrow);
+                DataStorage_PCL.DataStorage.MeasurementInfoOperations[dbindex].Write(measurementrow);
 
-                var op2 = DataStorage_PCL.DataStorage.TagInfoOperations[dbindex];
-                op2.Write(tagrow);
+                DataStorage_PCL.DataStorage.TagInfoOperations[dbindex].Write(tagrow);
 
                 m.Mode = Mode.Processed;
                 m.MeasurementId = measurementrow.Id;
@@ -475,15 +473,15 @@ namespace ZENVANIX.DataStorage
             {
                 var id = m.MeasurementId;
 
-                var op2 = DataStorage_PCL.DataStorage.MeasurementInfoOperations[dbindex];
-                var measurementsrows = op2.Search("SELECT * FROM Measurement WHERE _id='" + id + "'", new object[0]);
+                var measurementOps = DataStorage_PCL.DataStorage.MeasurementInfoOperations[dbindex];
+                var measurementsrows = measurementOps.Search("SELECT * FROM Measurement WHERE _id='" + id + "'", new object[0]);
                 if (dto.ExperimentId == Guid.Empty && measurementsrows.Count == 0)
                 {
                     // This is a hack to find the matching _id
                     for (int i = 1; i < DataStorage_PCL.DataStorage.ShardArraySize; ++i)
                     {
-                        op2 = DataStorage_PCL.DataStorage.MeasurementInfoOperations[i];
-                        measurementsrows = op2.Search("SELECT * FROM Measurement WHERE _id='" + id + "'", new object[0]);
+                        measurementOps = DataStorage_PCL.DataStorage.MeasurementInfoOperations[i];
+                        measurementsrows = measurementOps.Search("SELECT * FROM Measurement WHERE _id='" + id + "'", new object[0]);
                         if (measurementsrows.Count > 0)
                         {
                             dbindex = i;
@@ -506,8 +504,8 @@ namespace ZENVANIX.DataStorage
                 }
                 else
                 {
-                    var op3 = DataStorage_PCL.DataStorage.TagInfoOperations[dbindex];
-                    var tagsrows = op3.Search("SELECT * FROM Tags WHERE MeasurementId='" + id + "'", new object[0]);
+                    var tagOps = DataStorage_PCL.DataStorage.TagInfoOperations[dbindex];
+                    var tagsrows = tagOps.Search("SELECT * FROM Tags WHERE MeasurementId='" + id + "'", new object[0]);
 
                     if (measurementsrows.Count > 0)
                     {
@@ -515,7 +513,7 @@ namespace ZENVANIX.DataStorage
                         if (!string.IsNullOrEmpty(m.Quant))
                         {
                             measurerow.Blob["quant"] = m.Quant;
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
 
                         if (!string.IsNullOrEmpty(m.Title))
@@ -525,7 +523,7 @@ namespace ZENVANIX.DataStorage
                         if (!string.IsNullOrEmpty(m.ExperimentName))
                         {
                             measurerow.ExperimentName = m.ExperimentName;
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
 
                         // Since the Overqualification results can change especially if the
@@ -534,46 +532,46 @@ namespace ZENVANIX.DataStorage
                         if (A260_230.Any())
                         {
                             measurerow.Blob["WibAnalysisResults_Purity_260_230"] = A260_230.First();
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
                         var A260_280 = from r in m.WibAnalysisResults where r.ComponentName == "A260A280" && r.AnalysisType == "PurityRatio" select r;
                         if (A260_280.Any())
                         {
                             measurerow.Blob["WibAnalysisResults_Purity_260_280"] = A260_280.First();
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
                         var Bubble = from r in m.WibAnalysisResults where r.ComponentName == "Bubbles" && r.AnalysisType == "Bubbles" select r;
                         if (Bubble.Any())
                         {
                             measurerow.Blob["WibAnalysisResults_Bubbles"] = Bubble.First();
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
                         var BadBlank = from r in m.WibAnalysisResults where r.ComponentName == "Blank" && r.AnalysisType == "WIBBlank" select r;
                         if (BadBlank.Any())
                         {
                             measurerow.Blob["WibAnalysisResults_BadBlank"] = BadBlank.First();
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
                         var Deconvolution = from r in m.WibAnalysisResults where r.AnalysisType == "WibDeconvolutionResult" select r;
                         if (Deconvolution.Any())
                         {
                             measurerow.Blob["WibAnalysisResults_Deconvolution"] = Deconvolution.First();
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
                         if (!string.IsNullOrEmpty(m.OligoSequence))
                         {
                             measurerow.Blob["oligosequence"] = m.OligoSequence;
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
                         if (!string.IsNullOrEmpty(m.PassFailStatus))
                         {
                             measurerow.Blob["DiagnosticsPassFailStatus"] = m.PassFailStatus;
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
                         if (!string.IsNullOrEmpty(m.DiagnosticsImageData))
                         {
                             measurerow.Blob["DiagnosticsImageData"] = m.DiagnosticsImageData;
-                            op2.Update(measurerow);
+                            measurementOps.Update(measurerow);
                         }
                     }
 
@@ -581,7 +579,7 @@ namespace ZENVANIX.DataStorage
                     {
                         var tagsrow = tagsrows[0];
                         tagsrow.Tags = m.Tags;
-                        op3.Update(tagsrow);
+                        tagOps.Update(tagsrow);
                     }
                 }
 
@@ -652,7 +650,7 @@ namespace ZENVANIX.DataStorage
                 return;
             if (dto.Name.Contains("SearchDialog"))
             {
-                TagQueryDtoListenerHandler2(dto);
+                SearchDialogTagQueryDtoListenerHandler(dto);
                 return;
             }
 
@@ -698,7 +696,7 @@ namespace ZENVANIX.DataStorage
         /// the seperators so seperate out week so we can search for OD will only return OD week.
         /// </summary>
         /// <param name="dto"></param>
-        private void TagQueryDtoListenerHandler2(TagQueryDto dto)
+        private void SearchDialogTagQueryDtoListenerHandler(TagQueryDto dto)
         {
             if (dto.Mode != Mode.ToBeProcessed || (_dataStorageMode.State == DataStorageMode.ModeState.WriteOnlyDataStorage)) 
                 return;
@@ -756,14 +754,14 @@ namespace ZENVANIX.DataStorage
             if (m.ExperimentId != Guid.Empty)
                 dbindex = _hashGenerator.CalculateHash(m.ExperimentId.ToString());
 
-            var rows2 = DataStorage_PCL.DataStorage.MeasurementInfoOperations[dbindex].Search(qry, new object[0]);
-            if (rows2 != null)
+            var sampleRows = DataStorage_PCL.DataStorage.MeasurementInfoOperations[dbindex].Search(qry, new object[0]);
+            if (sampleRows != null)
             {
-                if (rows2.Count > 0)
+                if (sampleRows.Count > 0)
                 {
-                    if(rows2[0].Blob.ContainsKey("WorkflowArgs"))
+                    if(sampleRows[0].Blob.ContainsKey("WorkflowArgs"))
                     {
-                        var result = (string)rows2[0].Blob["WorkflowArgs"];
+                        var result = (string)sampleRows[0].Blob["WorkflowArgs"];
                         var args = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(result);
                         if(args != null)
                         {
@@ -842,9 +840,9 @@ namespace ZENVANIX.DataStorage
 
                         if (row.AppType != null && row.AppType.Contains("^"))
                         {
-                            var mtp = row.AppType.Split('^');
-                            experimentDetails.ApplicationType = mtp[1];
-                            experimentDetails.ApplicationMajorType = mtp[0];
+                            var appTypeParts = row.AppType.Split('^');
+                            experimentDetails.ApplicationType = appTypeParts[1];
+                            experimentDetails.ApplicationMajorType = appTypeParts[0];
                         }
                         else
                         {
@@ -913,7 +911,7 @@ namespace ZENVANIX.DataStorage
                 if (dto.Name.Contains("SearchDialog") && (!dto.Name.Contains("SearchDialogCount")))
                 {
                     Debug.WriteLine("");
-                    GroupQueryDtoListenerHandler2(dto);
+                    SearchDialogGroupQueryDtoListenerHandler(dto);
                     return;
                 }
             }
@@ -961,9 +959,9 @@ namespace ZENVANIX.DataStorage
                     // The groupid vs concentration is editable
                     var standardId = (string)m.ExtraSettings["StandardGroupId"];
                     var cType = m.ExtraSettings["FitType"].ToString();
-                    var cb = (string)m.ExtraSettings["StandardCurveDataVector"];
+                    var standardCurve = (string)m.ExtraSettings["StandardCurveDataVector"];
                     var pairs = (string)m.ExtraSettings["AbsConcPairsDataVector"];
-                    var rs = m.ExtraSettings["R2Value"].ToString();
+                    var r2Value = m.ExtraSettings["R2Value"].ToString();
 
                     var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindex].Search("SELECT * FROM Groups WHERE GroupId='" + EscapeSqlValue(standardId) + "' AND GroupKey LIKE '%STANDARD%'", new object[0]);
                     if (grows.Count > 0)
@@ -974,9 +972,9 @@ namespace ZENVANIX.DataStorage
                         {
                             var temp = JsonSerializer.DeserializeFromString<Dictionary<string, object>>(gdatarow.BlobData);
                             temp["Curvetype"] = cType;
-                            temp["StandardCurve"] = cb;
+                            temp["StandardCurve"] = standardCurve;
                             temp["ConcentrationXYPairs"] = pairs;
-                            temp["R2Value"] = rs;
+                            temp["R2Value"] = r2Value;
                             gdatarow.BlobData = JsonSerializer.SerializeToString(temp);
                             DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindex].Update(gdatarow);
                         }
@@ -1107,10 +1105,10 @@ namespace ZENVANIX.DataStorage
                     {
                         var gid = grow.GroupDataId;
                         qry = "SELECT * FROM GroupData WHERE _id='" + gid + "'";
-                        var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[i].Search(qry, new object[0]);
-                        foreach (var grow2 in grows2)
+                        var groupDataRows = DataStorage_PCL.DataStorage.GroupDataTableOperations[i].Search(qry, new object[0]);
+                        foreach (var groupDataRow in groupDataRows)
                         {
-                            DataStorage_PCL.DataStorage.GroupDataTableOperations[i].Delete(grow2);
+                            DataStorage_PCL.DataStorage.GroupDataTableOperations[i].Delete(groupDataRow);
                         }
                         var mid = grow.MeasurementId.ToString();
                         DeleteMeasurementFromDB(mid, i);
@@ -1132,10 +1130,10 @@ namespace ZENVANIX.DataStorage
                 {
                     var gid = grow.GroupDataId;
                     qry = "SELECT * FROM GroupData WHERE _id='" + gid + "'";
-                    var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Search(qry, new object[0]);
-                    foreach (var grow2 in grows2)
+                    var groupDataRows = DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Search(qry, new object[0]);
+                    foreach (var groupDataRow in groupDataRows)
                     {
-                        DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Delete(grow2);
+                        DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Delete(groupDataRow);
                     }
                     DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(grow);
                 }
@@ -1155,10 +1153,10 @@ namespace ZENVANIX.DataStorage
                 {
                     var gid = grow.GroupDataId;
                     qry = "SELECT * FROM GroupData WHERE _id='" + gid + "'";
-                    var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Search(qry, new object[0]);
-                    foreach (var grow2 in grows2)
+                    var groupDataRows = DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Search(qry, new object[0]);
+                    foreach (var groupDataRow in groupDataRows)
                     {
-                        DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Delete(grow2);
+                        DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Delete(groupDataRow);
                     }
                     DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(grow);
                 }
@@ -1205,12 +1203,12 @@ namespace ZENVANIX.DataStorage
                 else if ((m.Name != null) && m.Name.Equals("LoadStandards"))
                 {
                     var experimentid = (string)m.ExtraSettings["ExperimentId"];
-                    var num = 0;
+                    var shardIndex = 0;
                     if (!string.IsNullOrEmpty(experimentid))
-                        num = _hashGenerator.CalculateHash(experimentid);
+                        shardIndex = _hashGenerator.CalculateHash(experimentid);
 
                     var query = "SELECT * FROM GroupData JOIN Groups ON Groups.GroupDataId=GroupData._Id JOIN Measurement ON Measurement._id=Groups.measurementId WHERE Measurement.experimentId='" + EscapeSqlValue(experimentid) + "'";
-                    var gdatarows = DataStorage_PCL.DataStorage.GroupDataTableOperations[num].Search(query, new object[0]);
+                    var gdatarows = DataStorage_PCL.DataStorage.GroupDataTableOperations[shardIndex].Search(query, new object[0]);
                     if (gdatarows != null && gdatarows.Count > 0)
                     {
                         var gdatarow = gdatarows[0];
@@ -1239,12 +1237,12 @@ namespace ZENVANIX.DataStorage
                 else if ((m.Name != null) && m.Name.Equals("LoadUVVisWavelengths"))
                 {
                     var experimentid = (string)m.ExtraSettings["ExperimentId"];
-                    var num = 0;
+                    var shardIndex = 0;
                     if (!string.IsNullOrEmpty(experimentid))
-                        num = _hashGenerator.CalculateHash(experimentid);
+                        shardIndex = _hashGenerator.CalculateHash(experimentid);
 
                     var query = "SELECT * FROM GroupData JOIN Groups ON Groups.GroupDataId=GroupData._Id JOIN Measurement ON Measurement._id=Groups.measurementId WHERE Measurement.experimentId='" + EscapeSqlValue(experimentid) + "'";
-                    var gdatarows = DataStorage_PCL.DataStorage.GroupDataTableOperations[num].Search(query, new object[0]);
+                    var gdatarows = DataStorage_PCL.DataStorage.GroupDataTableOperations[shardIndex].Search(query, new object[0]);
                     if (gdatarows != null && gdatarows.Count > 0)
                     {
                         var gdatarow = gdatarows[0];
@@ -1330,12 +1328,12 @@ namespace ZENVANIX.DataStorage
                 else if ((m.Name != null) && m.Name.Equals("LoadIntensityCheck"))
                 {
                     var experimentid = (string)m.ExtraSettings["ExperimentId"];
-                    var num = 0;
+                    var shardIndex = 0;
                     if (!string.IsNullOrEmpty(experimentid))
-                        num = _hashGenerator.CalculateHash(experimentid);
+                        shardIndex = _hashGenerator.CalculateHash(experimentid);
 
                     var query = "SELECT * FROM GroupData JOIN Groups ON Groups.GroupDataId=GroupData._Id JOIN Measurement ON Measurement._id=Groups.measurementId WHERE Measurement.experimentId='" + EscapeSqlValue(experimentid) + "'";
-                    var gdatarows = DataStorage_PCL.DataStorage.GroupDataTableOperations[num].Search(query, new object[0]);
+                    var gdatarows = DataStorage_PCL.DataStorage.GroupDataTableOperations[shardIndex].Search(query, new object[0]);
                     if (gdatarows != null && gdatarows.Count > 0)
                     {
                         var gdatarow = gdatarows[0];
@@ -1528,7 +1526,7 @@ namespace ZENVANIX.DataStorage
         /// <summary>
         /// Publishes the searchable app types of every shard for the search dialog.
         /// </summary>
-        private void GroupQueryDtoListenerHandler2(GroupQueryDto m)
+        private void SearchDialogGroupQueryDtoListenerHandler(GroupQueryDto m)
         {
             if (m == null)
             {
@@ -1544,10 +1542,10 @@ namespace ZENVANIX.DataStorage
                 string sqlString;
                 for (int i = 0; i < DataStorage_PCL.DataStorage.ShardArraySize; ++i)
                 {
-                    var m_tmp = m.CloneJson();
-                    if (m_tmp.StartDate != -1)
+                    var shardResult = m.CloneJson();
+                    if (shardResult.StartDate != -1)
                     {
-                        sqlString = "SELECT group_concat(AppTypeSearchable,'|') FROM Measurement WHERE DateTime > " + m_tmp.StartDate + " AND DateTime < " + m_tmp.EndDate;
+                        sqlString = "SELECT group_concat(AppTypeSearchable,'|') FROM Measurement WHERE DateTime > " + shardResult.StartDate + " AND DateTime < " + shardResult.EndDate;
                     }
                     else
                     {
@@ -1557,21 +1555,21 @@ namespace ZENVANIX.DataStorage
 
                     if (appTypes != null)
                     {
-                        if (m_tmp.AppTypes == null)
-                            m_tmp.AppTypes = new List<string>();
-                        m_tmp.AppTypes.AddRange(appTypes);
+                        if (shardResult.AppTypes == null)
+                            shardResult.AppTypes = new List<string>();
+                        shardResult.AppTypes.AddRange(appTypes);
                     }
                     var appMajorTypes = DataStorage_PCL.DataStorage.GroupTableOperations[i].GetAppMajorTypes(sqlString);
                     if (appMajorTypes != null)
                     {
-                        if (m_tmp.AppMajorTypes == null)
-                            m_tmp.AppMajorTypes = new List<string>();
-                        m_tmp.AppMajorTypes.AddRange(appMajorTypes);
+                        if (shardResult.AppMajorTypes == null)
+                            shardResult.AppMajorTypes = new List<string>();
+                        shardResult.AppMajorTypes.AddRange(appMajorTypes);
                     }
 
 
-                    m_tmp.Mode = Mode.Processed;
-                    _dataStorageMode.Publish(m_tmp);
+                    shardResult.Mode = Mode.Processed;
+                    _dataStorageMode.Publish(shardResult);
                 }
 
             }
@@ -1597,8 +1595,7 @@ namespace ZENVANIX.DataStorage
                     {
                         if (workflowArgs.ContainsKey("replicategroupid"))
                         {
-                            var tempId = workflowArgs["replicategroupid"];
-                            if (tempId == replicateId)
+                            if (workflowArgs["replicategroupid"] == replicateId)
                             {
                                 if (workflowArgs.ContainsKey("concentration"))
                                 {
@@ -1817,25 +1814,25 @@ namespace ZENVANIX.DataStorage
                 foreach (MeasurementTableRow row in rows)
                 {
 
-                    TagTableOps[] ops2 = DataStorage_PCL.DataStorage.TagInfoOperations;
-                    var rows2 = ops2[dbindex].Search("SELECT * FROM Tags WHERE MeasurementId='" + row.Id.ToString() + "'", new object[0]);
+                    TagTableOps[] tagOps = DataStorage_PCL.DataStorage.TagInfoOperations;
+                    var tagRows = tagOps[dbindex].Search("SELECT * FROM Tags WHERE MeasurementId='" + row.Id.ToString() + "'", new object[0]);
 
 
                     // Modify and write back the measurement
                     if (temp.Tags.Count != 0)
                     {
-                        foreach (var row2 in rows2)
+                        foreach (var tagRow in tagRows)
                         {
-                            row2.Tags = string.Join("|", temp.Tags);
-                            ops2[dbindex].Update(row2);
+                            tagRow.Tags = string.Join("|", temp.Tags);
+                            tagOps[dbindex].Update(tagRow);
                         }
                     }
                     else
                     {
-                        foreach (var row2 in rows2)
+                        foreach (var tagRow in tagRows)
                         {
-                            row2.Tags = null;
-                            ops2[dbindex].Update(row2);
+                            tagRow.Tags = null;
+                            tagOps[dbindex].Update(tagRow);
                         }
                     }
 
@@ -1904,8 +1901,7 @@ namespace ZENVANIX.DataStorage
                             var dbRow = rows[0];
                             if (DyeInfo.DyeOperation == DyeOperationEnum.Update)
                             {
-                                string blob = JsonSerializer.SerializeToString(DyeInfo);
-                                dbRow.BlobData = blob;
+                                dbRow.BlobData = JsonSerializer.SerializeToString(DyeInfo);
                                 grpDataOps[0].Update(dbRow);
                             }
                             if (DyeInfo.DyeOperation == DyeOperationEnum.Delete)
@@ -1913,10 +1909,10 @@ namespace ZENVANIX.DataStorage
                                 grpDataOps[0].Delete(dbRow);
 
                                 qry = "SELECT * FROM Groups WHERE GroupDataId='" + DyeInfo.DyeId.ToString() + "'";
-                                var grpOps = DataStorage_PCL.DataStorage.GroupsTableOperations[0].Search(qry, new object[0]);
-                                if (grpOps != null && grpOps.Count > 0)
+                                var groupRows = DataStorage_PCL.DataStorage.GroupsTableOperations[0].Search(qry, new object[0]);
+                                if (groupRows != null && groupRows.Count > 0)
                                 {
-                                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(grpOps[0]);
+                                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(groupRows[0]);
                                 }
                             }
                         }
@@ -1927,8 +1923,7 @@ namespace ZENVANIX.DataStorage
 
                     var grpDataRow = new GroupDataTableRow();
                     DyeInfo.DyeOperation = DyeOperationEnum.None;
-                    var newDye = JsonSerializer.SerializeToString(DyeInfo);
-                    grpDataRow.BlobData = newDye;
+                    grpDataRow.BlobData = JsonSerializer.SerializeToString(DyeInfo);
                     DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Write(grpDataRow);
 
                     var gr = new GroupsTableRow
@@ -1958,8 +1953,7 @@ namespace ZENVANIX.DataStorage
                             var dbRow = rows[0];
                             if (ProteinType.proteinOperation == ProteinOperationEnum.Update)
                             {
-                                string blob = JsonSerializer.SerializeToString(ProteinType);
-                                dbRow.BlobData = blob;
+                                dbRow.BlobData = JsonSerializer.SerializeToString(ProteinType);
                                 grpDataOps[0].Update(dbRow);
                             }
                             if (ProteinType.proteinOperation == ProteinOperationEnum.Delete)
@@ -1967,10 +1961,10 @@ namespace ZENVANIX.DataStorage
                                 grpDataOps[0].Delete(dbRow);
 
                                 qry = "SELECT * FROM Groups WHERE GroupDataId='" + proteinTypeId + "'";
-                                var grpOps = DataStorage_PCL.DataStorage.GroupsTableOperations[0].Search(qry, new object[0]);
-                                if (grpOps != null && grpOps.Count > 0)
+                                var groupRows = DataStorage_PCL.DataStorage.GroupsTableOperations[0].Search(qry, new object[0]);
+                                if (groupRows != null && groupRows.Count > 0)
                                 {
-                                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(grpOps[0]);
+                                    DataStorage_PCL.DataStorage.GroupsTableOperations[0].Delete(groupRows[0]);
                                 }
                             }
                         }
@@ -1981,8 +1975,7 @@ namespace ZENVANIX.DataStorage
 
                     var grpDataRow = new GroupDataTableRow();
                     ProteinType.proteinOperation = ProteinOperationEnum.None;
-                    var newProtein = JsonSerializer.SerializeToString(ProteinType);
-                    grpDataRow.BlobData = newProtein;
+                    grpDataRow.BlobData = JsonSerializer.SerializeToString(ProteinType);
                     DataStorage_PCL.DataStorage.GroupDataTableOperations[0].Write(grpDataRow);
 
                     var gr = new GroupsTableRow
@@ -2004,7 +1997,7 @@ namespace ZENVANIX.DataStorage
                     //  Replicate can be searched foor and used in local experiments. Thus we need to update the 
                     // group data as well as the all ids even when the 
 
-                    GroupsTableOps[] ops3 = DataStorage_PCL.DataStorage.GroupsTableOperations;
+                    GroupsTableOps[] groupOps = DataStorage_PCL.DataStorage.GroupsTableOperations;
                     var replicategrow = new GroupsTableRow
                     {
                         GroupDataId = Guid.Empty,
@@ -2012,7 +2005,7 @@ namespace ZENVANIX.DataStorage
                         GroupKey = temp.GroupType,
                         MeasurementId = temp.MeasurementId
                     };
-                    ops3[dbindexreplicate].Write(replicategrow);
+                    groupOps[dbindexreplicate].Write(replicategrow);
 
                 }
                 if (temp.GroupType == "STANDARD")
@@ -2030,8 +2023,8 @@ namespace ZENVANIX.DataStorage
                     var qry = "SELECT * FROM Groups WHERE Groups.GroupId='" + temp.GroupIdGuid + "'";
                     IReadOnlyList<GroupsTableRow> grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
                     qry = "SELECT GroupData._id,GroupData.BlobData FROM GroupData JOIN Groups ON GroupData._id = Groups.GroupDataId AND Groups.GroupKey='CUSTOMMETHODWITHFORMULA' AND Groups.GroupId='" + temp.GroupIdGuid + "'";
-                    var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
-                    AddGroupDataAndGroup(grows2, grows, temp, dbindexCustomMethd);
+                    var groupDataRows = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
+                    AddGroupDataAndGroup(groupDataRows, grows, temp, dbindexCustomMethd);
                 }
                 if (temp.GroupType == "CUSTOMMETHODWITHSTANDARD")
                 {
@@ -2041,8 +2034,8 @@ namespace ZENVANIX.DataStorage
                     var qry = "SELECT * FROM Groups WHERE Groups.GroupId='" + temp.GroupIdGuid + "'";
                     IReadOnlyList<GroupsTableRow> grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
                     qry = "SELECT GroupData._id,GroupData.BlobData FROM GroupData JOIN Groups ON GroupData._id = Groups.GroupDataId AND Groups.GroupKey='CUSTOMMETHODWITHSTANDARD' AND Groups.GroupId='" + temp.GroupIdGuid + "'";
-                    var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
-                    AddGroupDataAndGroup(grows2, grows, temp, dbindexCustomMethd);
+                    var groupDataRows = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexCustomMethd].Search(qry, new object[0]);
+                    AddGroupDataAndGroup(groupDataRows, grows, temp, dbindexCustomMethd);
                 }
                 if (temp.GroupType == "CHEMOMETRICMETHOD")
                 {
@@ -2052,8 +2045,8 @@ namespace ZENVANIX.DataStorage
                     var qry = "SELECT * FROM Groups WHERE Groups.GroupId='" + temp.GroupIdGuid + "'";
                     IReadOnlyList<GroupsTableRow> grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindexChemoMethd].Search(qry, new object[0]);
                     qry = "SELECT GroupData._id,GroupData.BlobData FROM GroupData JOIN Groups ON GroupData._id = Groups.GroupDataId AND Groups.GroupKey='CHEMOMETRICMETHOD' AND Groups.GroupId='" + temp.GroupIdGuid + "'";
-                    var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexChemoMethd].Search(qry, new object[0]);
-                    AddGroupDataAndGroup(grows2, grows, temp, dbindexChemoMethd);
+                    var groupDataRows = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexChemoMethd].Search(qry, new object[0]);
+                    AddGroupDataAndGroup(groupDataRows, grows, temp, dbindexChemoMethd);
                 }
 
                 else if (temp.GroupType == "DIAGNOSTICSPV")
@@ -2085,8 +2078,8 @@ namespace ZENVANIX.DataStorage
                     var grows = DataStorage_PCL.DataStorage.GroupsTableOperations[dbindexKineticsMethd].Search(qry, new object[0]);
 
                     qry = "SELECT GroupData._id,GroupData.BlobData FROM GroupData JOIN Groups ON GroupData._id = Groups.GroupDataId AND Groups.GroupKey='KINETICS' AND Groups.GroupId='" + temp.GroupIdGuid + "'";
-                    var grows2 = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexKineticsMethd].Search(qry, new object[0]);
-                    AddGroupDataAndGroup(grows2, grows, temp, dbindexKineticsMethd);
+                    var groupDataRows = DataStorage_PCL.DataStorage.GroupDataTableOperations[dbindexKineticsMethd].Search(qry, new object[0]);
+                    AddGroupDataAndGroup(groupDataRows, grows, temp, dbindexKineticsMethd);
 
                 }
                 temp.Mode = Mode.Processed;
@@ -2099,24 +2092,24 @@ namespace ZENVANIX.DataStorage
         /// </summary>
         private void AddGroupDataAndGroup(IReadOnlyList<GroupDataTableRow> rows, IReadOnlyList<GroupsTableRow> grouprows, GroupDto queryDto, int index)
         {
-            GroupDataTableRow grouprow;
+            GroupDataTableRow groupDataRow;
             if (rows != null && rows.Count > 0)
             {
-                grouprow = rows[0];
+                groupDataRow = rows[0];
                 if (queryDto.GroupData.Count > 0)
                 {
 
-                    grouprow.BlobData = JsonSerializer.SerializeToString(queryDto.GroupData);
-                    DataStorage_PCL.DataStorage.GroupDataTableOperations[index].Update(grouprow);
+                    groupDataRow.BlobData = JsonSerializer.SerializeToString(queryDto.GroupData);
+                    DataStorage_PCL.DataStorage.GroupDataTableOperations[index].Update(groupDataRow);
                 }
             }
             else
             {
-                grouprow = new GroupDataTableRow
+                groupDataRow = new GroupDataTableRow
                 {
                     BlobData = JsonSerializer.SerializeToString(queryDto.GroupData)
                 };
-                DataStorage_PCL.DataStorage.GroupDataTableOperations[index].Write(grouprow);
+                DataStorage_PCL.DataStorage.GroupDataTableOperations[index].Write(groupDataRow);
             }
 
             if (grouprows != null && grouprows.Count > 0)
@@ -2133,7 +2126,7 @@ namespace ZENVANIX.DataStorage
                     GroupKey = queryDto.GroupType,
                     MeasurementId = queryDto.MeasurementId,
                     ItemSpecificData = queryDto.ItemSpecificData,
-                    GroupDataId = grouprow.Id
+                    GroupDataId = groupDataRow.Id
                 };
                 DataStorage_PCL.DataStorage.GroupsTableOperations[index].Write(row);
             }
@@ -2397,8 +2390,7 @@ namespace ZENVANIX.DataStorage
                 m.Mode = Mode.Processed;
                 string sqlString = File.ReadAllText(m.ScriptFileToRun, System.Text.Encoding.UTF8);
                 sqlString = DatabaseUtilities.StripComments(sqlString);
-                var status = DataStorage_PCL.DataStorage.RunScript(sqlString);
-                m.ScriptStatus = status;
+                m.ScriptStatus = DataStorage_PCL.DataStorage.RunScript(sqlString);
 
             }
             catch (Exception e)
@@ -2598,8 +2590,7 @@ namespace ZENVANIX.DataStorage
                 {
                     var fileBytes = File.ReadAllBytes(qntPath);
                     //Convert to Base64 String
-                    string base64File = System.Convert.ToBase64String(fileBytes);
-                    dto.Base64EncodedQuantFile = base64File;
+                    dto.Base64EncodedQuantFile = System.Convert.ToBase64String(fileBytes);
 
                     dto.Mode = Mode.Processed;
                     DataStorageMode.Publish(dto);

@@ -238,28 +238,28 @@ namespace ZENVANIX.DataStorage
                         break;
                     }
 
-                    var o = (ManagementObject)instance;
-                    var adapter = o["MacAddress"];
+                    var nic = (ManagementObject)instance;
+                    var macAddress = nic["MacAddress"];
 
-                    if (adapter != null)
+                    if (macAddress != null)
                     {
-                        var temp = adapter.ToString().Replace(":", "");
+                        var wmiPhysicalId = macAddress.ToString().Replace(":", "");
 
-                        if (temp == physicalId)
+                        if (wmiPhysicalId == physicalId)
                         {
 
-                            Log("NIC Restarted (windows7): " + temp);
+                            Log("NIC Restarted (windows7): " + wmiPhysicalId);
                             // Clearing the adapter first means only one restart happens per
                             // detection, and the loop stops on the next pass.
                             _currentTetheredAdapter = null;
-                            var disbale = new object[1];
-                            o.InvokeMethod("Disable", disbale);
+                            var methodArgs = new object[1];
+                            nic.InvokeMethod("Disable", methodArgs);
                             // Gives the adapter a second to go down before it is enabled again.
                             System.Threading.Thread.Sleep(1000);
-                            o.InvokeMethod("Enable", disbale);
+                            nic.InvokeMethod("Enable", methodArgs);
                         }
                     }
-                    o.Dispose();
+                    nic.Dispose();
                 }
             }
             catch (Exception e)
@@ -287,27 +287,27 @@ namespace ZENVANIX.DataStorage
                 var query = new ObjectQuery("SELECT * FROM MSFT_NetAdapter");
                 using var searcher = new ManagementObjectSearcher(scope, query);
 
-                using ManagementObjectCollection tagCollection = searcher.Get();
-                foreach (var instance in tagCollection)
+                using ManagementObjectCollection nicCollection = searcher.Get();
+                foreach (var instance in nicCollection)
                 {
                     if (_currentTetheredAdapter == null)
                     {
                         break;
                     }
-                    var o = (ManagementObject)instance;
-                    var adapter = o["InterfaceGuid"];
+                    var nic = (ManagementObject)instance;
+                    var interfaceGuid = nic["InterfaceGuid"];
 
-                    if (adapter != null)
+                    if (interfaceGuid != null)
                     {
-                        if (netId == adapter.ToString())
+                        if (netId == interfaceGuid.ToString())
                         {
                             Log("NIC Restarted : " + netId);
                             _currentTetheredAdapter = null;
-                            var restart = new object[1];
-                            o.InvokeMethod("Restart", restart);                                                             
+                            var methodArgs = new object[1];
+                            nic.InvokeMethod("Restart", methodArgs);                                                             
                         }
                     }
-                    o.Dispose();
+                    nic.Dispose();
                 }
             }
             catch (Exception e)
@@ -329,13 +329,13 @@ namespace ZENVANIX.DataStorage
         private NetworkInterface _currentTetheredAdapter;
         private bool IsTetherConnected()
         {
-            IEnumerable<NetworkInterface> temp =
+            IEnumerable<NetworkInterface> tetheredAdapters =
                 from e in
                     Adapters.Select(adapter => new { adapter, properties = adapter.GetIPProperties() })
                 where e.properties.DhcpServerAddresses.Any(gateway => gateway.ToString() == "169.254.153.1")
                       where e.properties.UnicastAddresses.Any(unicastAddress => unicastAddress.Address.ToString() == "169.254.153.2") //This is the Tethered address.
                 select e.adapter;
-            foreach (NetworkInterface networkInterface in temp)
+            foreach (NetworkInterface networkInterface in tetheredAdapters)
             {
                 _currentTetheredAdapter = networkInterface;
                 Log("Tethered Interface was found.");
@@ -352,10 +352,10 @@ namespace ZENVANIX.DataStorage
         {
             //First Datastore when started queries for all instruments.
             var settings = new Dictionary<string, object>();
-            var trimmedMachineName = Environment.MachineName;
-            if (string.IsNullOrEmpty(trimmedMachineName)) trimmedMachineName = "PC";
+            var machineName = Environment.MachineName;
+            if (string.IsNullOrEmpty(machineName)) machineName = "PC";
 
-            settings["serialnumber"] = trimmedMachineName;
+            settings["serialnumber"] = machineName;
 
             DtoProcessor.Publish(
                 new ExperimentSetupQueryDto
@@ -506,9 +506,9 @@ namespace ZENVANIX.DataStorage
                 {
                     continue;
                 }
-                var temp = Connections[connection.Value.LocalLocationListeningOn + connection.Value.LocationTakingControlOf];                
+                var connectionToRemove = Connections[connection.Value.LocalLocationListeningOn + connection.Value.LocationTakingControlOf];                
 
-                temp.CleanupFunction?.Invoke();
+                connectionToRemove.CleanupFunction?.Invoke();
                 Connections.Remove(connection.Value.LocalLocationListeningOn + connection.Value.LocationTakingControlOf);
 
             }

@@ -92,8 +92,7 @@ namespace ZENVANIX.DataStorage {
                         _remoteDataStoreLocation = dto.LocationOfRemoteDataStore;
                     }
 
-                    var remoteOffEndpoint = new UnsubscribeRemoteListenersDto { Verb = Verb.Unsubscribe, EndpointsToRemove = remoteOnEndpoints };
-                    _dtoProcessor.Publish(remoteOffEndpoint);
+                    _dtoProcessor.Publish(new UnsubscribeRemoteListenersDto { Verb = Verb.Unsubscribe, EndpointsToRemove = remoteOnEndpoints });
                     break;
             }
         }
@@ -110,8 +109,7 @@ namespace ZENVANIX.DataStorage {
             Debug.WriteLine("ChangeStateBasedOnLinkDropping() Server State = ReadWriteDataStorage");
 
             var remoteListenerEndpoints = RemoteUtilities.GenerateDataStorageRemoteListenerList(dto.LocationOfRemoteDataStore,"");
-            var remoteListenerTransferObject = new UnsubscribeRemoteListenersDto { Verb = Verb.Unsubscribe, EndpointsToRemove = remoteListenerEndpoints };
-            _dtoProcessor.Publish(remoteListenerTransferObject);
+            _dtoProcessor.Publish(new UnsubscribeRemoteListenersDto { Verb = Verb.Unsubscribe, EndpointsToRemove = remoteListenerEndpoints });
         }
 
         private void EndExperimentHandler(EndExperimentDto dto) {
