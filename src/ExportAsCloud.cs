@@ -135,36 +135,36 @@ namespace ZENVANIX.DataStorage
             {
                 // Header fields come from the first row found, which depends on shard order.
                 _expJSON = new ExperimentJSON();
-                var temp = measurements[0];
-                _expJSON.AppType = temp.AppType;
-                _expJSON.AppTypeSearchable = (temp.AppTypeSearchable);
-                _expJSON.BenchSerialNumber = temp.BenchSerialNumber;
+                var firstMeasurement = measurements[0];
+                _expJSON.AppType = firstMeasurement.AppType;
+                _expJSON.AppTypeSearchable = firstMeasurement.AppTypeSearchable;
+                _expJSON.BenchSerialNumber = firstMeasurement.BenchSerialNumber;
                 _expJSON.BenchModelName = "NanoDrop One";
-                _expJSON.RunDate = temp.DateTime.ToString();
-                _expJSON.ExperimentId = temp.ExperimentId.ToString();
+                _expJSON.RunDate = firstMeasurement.DateTime.ToString();
+                _expJSON.ExperimentId = firstMeasurement.ExperimentId.ToString();
                 // Backslash, slash and colon become underscores, so "A/B:1" becomes "A_B_1".
                 // Per-measurement ExperimentName values are left unchanged.
-                _expJSON.ExperimentName = StripBadChars(temp.ExperimentName);
+                _expJSON.ExperimentName = StripBadChars(firstMeasurement.ExperimentName);
                 _expJSON.SoftwareVersion = softwareVersion;
                 _expJSON.FirmwareVersion = firmwareVersion;
 
                 foreach (var measurement in measurements)
                 {
-                    var tempM = new MeasurementJSON();
-                    tempM.BlankId = measurement.BlankId.ToString();
+                    var measurementJson = new MeasurementJSON();
+                    measurementJson.BlankId = measurement.BlankId.ToString();
                     // A null blob is written as an empty dictionary so every measurement has a
                     // Blob string.
-                    tempM.Blob = serializer.SerializeToString(measurement.Blob ?? new Dictionary<string, object>());
-                    tempM.Concentration = measurement.Concentration;
-                    tempM.DateTime = measurement.DateTime.ToString();
-                    tempM.ExperimentId = measurement.ExperimentId.ToString();
-                    tempM.ExperimentName = measurement.ExperimentName;
-                    tempM.ExperimentSetupId = measurement.ExperimentSetupId.ToString();
-                    tempM.MeasurementType = measurement.MeasurementType;
-                    tempM.WibStatus = measurement.WibStatus;
-                    tempM.WibTypes = measurement.WibTypes;
-                    tempM._id = measurement.Id.ToString();
-                    _expJSON.MeasurementCollection.Add(tempM);
+                    measurementJson.Blob = serializer.SerializeToString(measurement.Blob ?? new Dictionary<string, object>());
+                    measurementJson.Concentration = measurement.Concentration;
+                    measurementJson.DateTime = measurement.DateTime.ToString();
+                    measurementJson.ExperimentId = measurement.ExperimentId.ToString();
+                    measurementJson.ExperimentName = measurement.ExperimentName;
+                    measurementJson.ExperimentSetupId = measurement.ExperimentSetupId.ToString();
+                    measurementJson.MeasurementType = measurement.MeasurementType;
+                    measurementJson.WibStatus = measurement.WibStatus;
+                    measurementJson.WibTypes = measurement.WibTypes;
+                    measurementJson._id = measurement.Id.ToString();
+                    _expJSON.MeasurementCollection.Add(measurementJson);
                     measurementGuids.Enqueue(measurement.Id);
                 }
 
@@ -192,17 +192,17 @@ namespace ZENVANIX.DataStorage
                 {
                     foreach (var tag in tags)
                     {
-                        var tempT = new TagsJSON();
-                        tempT.Label = tag.Label;
-                        tempT.MeasurementId = tag.MeasurementId.ToString();
-                        tempT.Tags = tag.Tags;
-                        tempT._id = tag.Id.ToString();
-                        _expJSON.TagsCollection.Add(tempT);
+                        var tagJson = new TagsJSON();
+                        tagJson.Label = tag.Label;
+                        tagJson.MeasurementId = tag.MeasurementId.ToString();
+                        tagJson.Tags = tag.Tags;
+                        tagJson._id = tag.Id.ToString();
+                        _expJSON.TagsCollection.Add(tagJson);
                     }
                 }
             }
         }
-        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupIds(IEnumerable<Guid> maeasurementIds)
+        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupDataIds(IEnumerable<Guid> maeasurementIds)
         {
             var groupDataIds = new Queue<Guid>();
             foreach (var mId in maeasurementIds)
@@ -225,15 +225,15 @@ namespace ZENVANIX.DataStorage
             }
             return groupDataIds;
         }
-        private void SaveGroupDataAsSqlScript(IEnumerable<Guid> groupsIds)
+        private void SaveGroupDataAsSqlScript(IEnumerable<Guid> groupDataIds)
         {
-            foreach (var g in groupsIds)
+            foreach (var g in groupDataIds)
             {
-                var groupId = g;
+                var groupDataId = g;
                 var groupData = new List<GroupDataTableRow>();
                 for (var shardIndex = 0; shardIndex < DataStorage.ShardArraySize; shardIndex++)
                 {
-                    var tempGroupData = DataStorage.GroupDataTableOperations[shardIndex].Search("SELECT * FROM GroupData WHERE _id='" + groupId.ToString() + "'");
+                    var tempGroupData = DataStorage.GroupDataTableOperations[shardIndex].Search("SELECT * FROM GroupData WHERE _id='" + groupDataId.ToString() + "'");
                     groupData.AddRange(tempGroupData);
                 }
                 const string insertStatement = "INSERT OR REPLACE INTO GroupData (_id, BlobData) VALUES ('{0}','{1}');\n";

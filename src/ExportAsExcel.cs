@@ -249,9 +249,9 @@ namespace ZENVANIX.DataStorage
 
             var returnValue = new List<Guid>();
 
-            foreach (var groupData in groupList)
+            foreach (var group in groupList)
             {
-                returnValue.Add(groupData.GroupDataId);
+                returnValue.Add(group.GroupDataId);
             }
             return returnValue;
         }
@@ -274,11 +274,11 @@ namespace ZENVANIX.DataStorage
             return returnValue;
         }
 
-        private void OutputGroupDataToStringList(GroupDataTableRow groupdata, Queue<string> sbDataLines)
+        private void OutputGroupDataToStringList(GroupDataTableRow groupdata, Queue<string> dataLines)
         {
             if (_blobprocessor == null) return;
             // Group results are passed as the second argument with no measurement.
-            sbDataLines.Enqueue(_blobprocessor.ProcessBlob(null, groupdata));
+            dataLines.Enqueue(_blobprocessor.ProcessBlob(null, groupdata));
         }
     }
 }

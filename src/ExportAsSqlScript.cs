@@ -37,8 +37,8 @@ namespace ZENVANIX.DataStorage
                 // rows referring to a measurement or group follow it in the script.
                 SaveTagsAsSqlScript(measumentIdList);
                 // The group step returns the GroupData ids that the next step looks up.
-                var groupIds = SaveGroupsAsSqlScriptAndReturnGroupIds(measumentIdList);
-                SaveGroupDataAsSqlScript(groupIds);
+                var groupDataIds = SaveGroupsAsSqlScriptAndReturnGroupDataIds(measumentIdList);
+                SaveGroupDataAsSqlScript(groupDataIds);
                 SaveVersionSoIfVersionsDoNotMatchTheScriptErrors();
                 // Queue order is the order the lines were added, which is the script's run order.
                 result = _sqlScript.ToList();
@@ -122,7 +122,7 @@ namespace ZENVANIX.DataStorage
         /// sharing a GroupDataId give a duplicate id, so that GroupData row is written twice;
         /// INSERT OR REPLACE keeps the second write harmless.
         /// </summary>
-        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupIds(IEnumerable<Guid> maeasurementIds)
+        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupDataIds(IEnumerable<Guid> maeasurementIds)
         {
             var groupDataIds = new Queue<Guid>();
             foreach (var mId in maeasurementIds)
@@ -148,15 +148,15 @@ namespace ZENVANIX.DataStorage
         /// <summary>
         /// Looks up each GroupData row by its _id in every shard; an id with no row adds nothing.
         /// </summary>
-        private void SaveGroupDataAsSqlScript(IEnumerable<Guid> groupsIds)
+        private void SaveGroupDataAsSqlScript(IEnumerable<Guid> groupDataIds)
         {
-            foreach (var g in groupsIds)
+            foreach (var g in groupDataIds)
             {
-                var groupId = g;
+                var groupDataId = g;
                 var groupData = new List<GroupDataTableRow>();
                 for (var shardIndex = 0; shardIndex < DataStorage.ShardArraySize; shardIndex++)
                 {
-                    var tempGroupData = DataStorage.GroupDataTableOperations[shardIndex].Search("SELECT * FROM GroupData WHERE _id='" + groupId.ToString() + "'");
+                    var tempGroupData = DataStorage.GroupDataTableOperations[shardIndex].Search("SELECT * FROM GroupData WHERE _id='" + groupDataId.ToString() + "'");
                     groupData.AddRange(tempGroupData);
                 }
                 const string insertStatement = "INSERT OR REPLACE INTO GroupData (_id, BlobData) VALUES ('{0}','{1}');\n";

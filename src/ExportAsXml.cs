@@ -52,9 +52,9 @@ namespace ZENVANIX.DataStorage
             if (_exportDto.RequestParamaters.ContainsKey("MeasurementIdList"))
             {
                 // A non-string value here becomes null through the as cast.
-                var measurementIdList = _exportDto.RequestParamaters["MeasurementIdList"] as string;
-                var measumentIdList = TypeSerializer.DeserializeFromString<List<Guid>>(measurementIdList);
-                measurements = GetMeasurments(measumentIdList);
+                var measurementIdListText = _exportDto.RequestParamaters["MeasurementIdList"] as string;
+                var measurementIdList = TypeSerializer.DeserializeFromString<List<Guid>>(measurementIdListText);
+                measurements = GetMeasurments(measurementIdList);
             }
             else
             {
@@ -115,7 +115,7 @@ namespace ZENVANIX.DataStorage
         {
             if (measurement == null) throw new ArgumentNullException("measurement");
             // Missing blob or key gives null, which the caller skips.
-            return measurement.Blob == null || !measurement.Blob.ContainsKey("IDataVector") ? null : (string)measurement.Blob[("IDataVector")];
+            return measurement.Blob == null || !measurement.Blob.ContainsKey("IDataVector") ? null : (string)measurement.Blob["IDataVector"];
         }
         private Queue<string> _rawScanLine;
     }

@@ -64,16 +64,16 @@ namespace ZENVANIX.DataStorage
             var groupList = DataStorage.GroupsTableOperations[0].Search("SELECT * FROM Groups WHERE GroupId='" + groupId + "'");
             var idList = new Queue<Guid>();
             var ormSerializer = new CustomOrmSerializer();
-            foreach (var groupData in groupList)
+            foreach (var group in groupList)
             {
                 // Values go through SQLFormatProvider before being placed inside the quoted
                 // literals.
                 _sqlScript.Enqueue(
                     string.Format(new SQLFormatProvider(),
                         "INSERT OR REPLACE INTO Groups (GroupDataId,GroupKey,MeasurementId,GroupId,ItemSpecificData,_id)  VALUES ('{0}','{1}','{2}','{3}','{4}','{5}');\n",
-                        groupData.GroupDataId, groupData.GroupKey, groupData.MeasurementId, groupData.GroupId, groupData.ItemSpecificData, groupData.Id));
+                        group.GroupDataId, group.GroupKey, group.MeasurementId, group.GroupId, group.ItemSpecificData, group.Id));
 
-                idList.Enqueue(groupData.GroupDataId);
+                idList.Enqueue(group.GroupDataId);
             }
 
             return idList.ToList();
@@ -83,8 +83,7 @@ namespace ZENVANIX.DataStorage
         {
             foreach (var id in GroupDataIdsIn)
             {
-                var guid = id;
-                var list = DataStorage.GroupDataTableOperations[0].Search("SELECT * FROM GroupData WHERE _id='" + guid + "'");
+                var list = DataStorage.GroupDataTableOperations[0].Search("SELECT * FROM GroupData WHERE _id='" + id + "'");
                 var ormSerializer = new CustomOrmSerializer();
                 foreach (var groupData in list)
                 {
