@@ -42,26 +42,26 @@ namespace ZENVANIX.DataStorage
 
         private string BuildDataRow(CellCultureDataInfo dataInfo)
         {
-            var temp = new StringBuilder();
+            var sb = new StringBuilder();
 
             if (dataInfo.DataVector != null)
             {
                 // The stored time is converted to local time and printed in the current culture's
                 // format.
                 var date = dataInfo.DataVector.Time.ToLocalTime();
-                temp.Append(date.ToString(ResourceCulture));
+                sb.Append(date.ToString(ResourceCulture));
             }
             // Separators are written even when there is no data vector, so the columns still line
             // up with the header.
-            temp.Append(Seperator);
+            sb.Append(Seperator);
             if (dataInfo.DataVector != null)
             {
-                temp.Append(dataInfo.DataVector.Title);
+                sb.Append(dataInfo.DataVector.Title);
             }
             
             // Absorbances have 3 decimals, the wavelength none, and the factor and cell count 2;
             // for example 0.5 gives "0.500", or "0,500" in a culture that uses a decimal comma.
-            temp.Append(
+            sb.Append(
                 Seperator +
                 dataInfo.Abs600.ToString("F3", ResourceCulture) +
                 Seperator +
@@ -75,16 +75,16 @@ namespace ZENVANIX.DataStorage
                 Seperator +
                 dataInfo.NumberCellsML.ToString("F2", ResourceCulture));
 
-            return temp.ToString();
+            return sb.ToString();
         }
 
         public string GetHeader()
         {
-            var temp = new StringBuilder();
+            var sb = new StringBuilder();
 
             // There are eight columns, matching BuildDataRow, and the header ends with a trailing
             // separator that the data row does not have.
-            temp.Append(
+            sb.Append(
                 ZENVANIXStrings.ResourceManager.GetString("csvDate", ResourceCulture) + Seperator +
                 ZENVANIXStrings.ResourceManager.GetString("csvSampleName", ResourceCulture) + Seperator +
                 ZENVANIXStrings.ResourceManager.GetString("csvA600", ResourceCulture) + Seperator +
@@ -94,7 +94,7 @@ namespace ZENVANIX.DataStorage
                 ZENVANIXStrings.ResourceManager.GetString("csvOD600Factor", ResourceCulture) + Seperator +
                 ZENVANIXStrings.ResourceManager.GetString("csvOD600NumCells", ResourceCulture) + Seperator);
 
-            return temp.ToString();
+            return sb.ToString();
         }
     }
 }

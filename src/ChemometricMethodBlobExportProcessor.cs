@@ -48,19 +48,19 @@ namespace ZENVANIX.DataStorage
 
         protected virtual string BuildDataRow()
         {
-            var temp = new StringBuilder();
+            var sb = new StringBuilder();
 
             if (_dataItem.DataVector != null)
             {
                 var date = _dataItem.DataVector.Time.ToLocalTime();
-                temp.Append(date.ToString(ResourceCulture));
+                sb.Append(date.ToString(ResourceCulture));
             }
-            temp.Append(Seperator);
+            sb.Append(Seperator);
             if (_dataItem.DataVector != null)
             {
-                temp.Append(_dataItem.DataVector.Title);
+                sb.Append(_dataItem.DataVector.Title);
             }
-            temp.Append(Seperator);
+            sb.Append(Seperator);
             if (_dataItem.QuantComponentResultsList != null)
             {
                 // Stops at the shorter of the results list and the component list, so extra
@@ -69,11 +69,11 @@ namespace ZENVANIX.DataStorage
                 {
                     // For example, DecimalPoints 2 gives the format "F2", which prints 1.234 as
                     // "1.23".
-                    var tempPoint = "F" + _dataItem.MethodParametersInfo.QuantComponentList[i].DecimalPoints;
-                    temp.Append(_dataItem.QuantComponentResultsList[i].Result.ToString(tempPoint, ResourceCulture) + Seperator);
+                    var format = "F" + _dataItem.MethodParametersInfo.QuantComponentList[i].DecimalPoints;
+                    sb.Append(_dataItem.QuantComponentResultsList[i].Result.ToString(format, ResourceCulture) + Seperator);
                 }
             }
-            return temp.ToString();
+            return sb.ToString();
         }
 
         public string GetHeader()
@@ -85,23 +85,23 @@ namespace ZENVANIX.DataStorage
                 return "";
             }
 
-            var temp = new StringBuilder();
-            temp.Append(ZENVANIXStrings.ResourceManager.GetString("csvDate", ResourceCulture) + Seperator);
-            temp.Append(ZENVANIXStrings.ResourceManager.GetString("csvSampleName", ResourceCulture) + Seperator);
+            var sb = new StringBuilder();
+            sb.Append(ZENVANIXStrings.ResourceManager.GetString("csvDate", ResourceCulture) + Seperator);
+            sb.Append(ZENVANIXStrings.ResourceManager.GetString("csvSampleName", ResourceCulture) + Seperator);
             if (_dataItem.MethodParametersInfo?.QuantComponentList != null)
             {
                 foreach (var component in _dataItem.MethodParametersInfo.QuantComponentList)
                 {
-                    var temp2 = component.ComponentName;
+                    var columnName = component.ComponentName;
                     // Units are added in parentheses only when present, for example
                     // "Protein(mg/mL)".
-                    if (!string.IsNullOrEmpty(component.Units)) temp2 += "(" + component.Units + ")";
+                    if (!string.IsNullOrEmpty(component.Units)) columnName += "(" + component.Units + ")";
 
-                    temp.Append(temp2 + Seperator);
+                    sb.Append(columnName + Seperator);
                 }
             }
 
-            return temp.ToString();
+            return sb.ToString();
         }
     }
 }

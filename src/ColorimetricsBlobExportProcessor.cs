@@ -92,7 +92,7 @@ namespace ZENVANIX.DataStorage
             if (_sampletype == "ProteinBradford")
             {                
                 wavelength = "A595";
-                units = "(" + MeasurementTableRowProcessor.GetCustomMethodUnitsEnumString(CustomMethodUnitsEnum.ugPerML) + ")"; ;
+                units = "(" + MeasurementTableRowProcessor.GetCustomMethodUnitsEnumString(CustomMethodUnitsEnum.ugPerML) + ")";
             }  
             else if (_sampletype == "ProteinLowry")
             {

@@ -72,9 +72,9 @@ namespace ZENVANIX.DataStorage
             // GetHeader.
             if (_dataItem.ResultsFormulaList != null)
             {
-                foreach (double dbl in _dataItem.ResultsFormulaList)
+                foreach (double formulaResult in _dataItem.ResultsFormulaList)
                 {
-                    builder.Append(dbl.ToString("F3", ResourceCulture) + Seperator);
+                    builder.Append(formulaResult.ToString("F3", ResourceCulture) + Seperator);
                 }
             }
 
@@ -90,24 +90,21 @@ namespace ZENVANIX.DataStorage
 
             // Each value stays 0 if ExtractElement does not set it, so a missing wavelength is
             // written as 0.000.
-            double vallineone = 0, vallinetwo = 0, round = 0;
+            double slopingStartAbs = 0, slopingEndAbs = 0, singleAbs = 0;
             switch (_dataItem.MethodParametersInfo.AnalysisCorrection)
             {
                 case AnalysisCorrectionEnum.None: break;
                 // Single correction adds one absorbance cell, Sloping adds two; the header adds
                 // the same number of columns.
                 case AnalysisCorrectionEnum.Single:                    
-                    double wavelengthSingle = _dataItem.MethodParametersInfo.AnalysisCorrectionWavelengthSingle;
-                    VectorTools.ExtractElement(_dataItem.DataVector, wavelengthSingle, ref round);                    
-                    builder.Append(round.ToString("F3", ResourceCulture) + Seperator);
+                    VectorTools.ExtractElement(_dataItem.DataVector, _dataItem.MethodParametersInfo.AnalysisCorrectionWavelengthSingle, ref singleAbs);                    
+                    builder.Append(singleAbs.ToString("F3", ResourceCulture) + Seperator);
                     break;
                 case AnalysisCorrectionEnum.Sloping:                    
-                    double wavelengthOne = _dataItem.MethodParametersInfo.AnalysisCorrectionWavelengthOne;
-                    VectorTools.ExtractElement(_dataItem.DataVector, wavelengthOne, ref vallineone);
-                    double wavelengthTwo = _dataItem.MethodParametersInfo.AnalysisCorrectionWavelengthTwo;
-                    VectorTools.ExtractElement(_dataItem.DataVector, wavelengthTwo, ref vallinetwo);
-                    builder.Append(vallineone.ToString("F3", ResourceCulture) + Seperator);
-                    builder.Append(vallinetwo.ToString("F3", ResourceCulture) + Seperator);
+                    VectorTools.ExtractElement(_dataItem.DataVector, _dataItem.MethodParametersInfo.AnalysisCorrectionWavelengthOne, ref slopingStartAbs);
+                    VectorTools.ExtractElement(_dataItem.DataVector, _dataItem.MethodParametersInfo.AnalysisCorrectionWavelengthTwo, ref slopingEndAbs);
+                    builder.Append(slopingStartAbs.ToString("F3", ResourceCulture) + Seperator);
+                    builder.Append(slopingEndAbs.ToString("F3", ResourceCulture) + Seperator);
                     break;
                 default:                    
                     break;
@@ -126,14 +123,14 @@ namespace ZENVANIX.DataStorage
                 return "";
             }           
             StringBuilder builder = new StringBuilder();
-            string unitsforignore = MeasurementTableRowProcessor.GetCustomMethodUnitsEnumString(_dataItem.MethodParametersInfo.ResultUnits);
+            string resultUnits = MeasurementTableRowProcessor.GetCustomMethodUnitsEnumString(_dataItem.MethodParametersInfo.ResultUnits);
             // Micro signs are replaced by "u" so units read as plain ASCII, e.g. "µg/mL" becomes
             // "ug/mL".
-            unitsforignore = unitsforignore.Replace("µ", "u");
+            resultUnits = resultUnits.Replace("µ", "u");
 
             builder.Append(ZENVANIXStrings.ResourceManager.GetString("csvDate", ResourceCulture) + Seperator);
             builder.Append(ZENVANIXStrings.ResourceManager.GetString("csvSampleName", ResourceCulture) + Seperator);
-            builder.Append(_dataItem.MethodParametersInfo.ResultName + " " + unitsforignore + Seperator);
+            builder.Append(_dataItem.MethodParametersInfo.ResultName + " " + resultUnits + Seperator);
             if (_dataItem.MethodParametersInfo.FormulaList != null)
             {
                 foreach (EquationInfo equationInfo in _dataItem.MethodParametersInfo.FormulaList)

@@ -88,8 +88,8 @@ namespace ZENVANIX.DataStorage
             // written with an empty value.
             if(_measurement != null)
             {
-                var dataItem2 = MeasurementTableRowProcessor.GetIntensityCheckSpectraDataInfo(_measurement);
-                _strSampleTime = dataItem2.SampleTime.ToString(ResourceCulture);
+                var spectraDataInfo = MeasurementTableRowProcessor.GetIntensityCheckSpectraDataInfo(_measurement);
+                _strSampleTime = spectraDataInfo.SampleTime.ToString(ResourceCulture);
             }
 
             return BuildDataRow(dataItem);

@@ -56,12 +56,12 @@ namespace ZENVANIX.DataStorage
             Measurement = measurement;
             _dataItem = global::DataStorage.SharedObjects.MeasurementTableRowProcessor.GetKineticsMethodDataInfo(measurement, true);
 
-            var retStr = BuildDataRow();
+            var row = BuildDataRow();
 
             // The previous item is updated only after the row is built, so the deltas compare
             // against the prior measurement and not the current one.
             _previousDataItem = _dataItem;
-            return retStr;
+            return row;
         }
 
         /// <summary>
@@ -75,8 +75,8 @@ namespace ZENVANIX.DataStorage
             {
                 // The stored time is turned into local time before it is formatted; a missing data
                 // vector leaves the date cell empty but keeps its separator.
-                var s = _dataItem.DataVector.Time.ToLocalTime();
-                sb.Append(s.ToString(ResourceCulture));
+                var localTime = _dataItem.DataVector.Time.ToLocalTime();
+                sb.Append(localTime.ToString(ResourceCulture));
             }
             sb.Append(Seperator);
 
@@ -107,8 +107,7 @@ namespace ZENVANIX.DataStorage
                         // the delta uses four decimals against three for the absorbance, for
                         // example 0.512 minus 0.498 gives "0.0140".
                         var delta = abs - _previousDataItem.WavelengthAbsorbanceList[i];
-                        var strDelta = delta.ToString("F4", ResourceCulture);
-                        sb.Append(strDelta);
+                        sb.Append(delta.ToString("F4", ResourceCulture));
                     }
                 }
             }

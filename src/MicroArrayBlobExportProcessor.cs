@@ -54,8 +54,8 @@ namespace ZENVANIX.DataStorage
             // keep the columns in line.
             if (dataInfo.DataVector != null)
             {
-                var s = dataInfo.DataVector.Time.ToLocalTime();
-                sb.Append(s.ToString(ResourceCulture));
+                var localTime = dataInfo.DataVector.Time.ToLocalTime();
+                sb.Append(localTime.ToString(ResourceCulture));
             }
             sb.Append(Seperator);
 
@@ -100,38 +100,38 @@ namespace ZENVANIX.DataStorage
         /// <summary>
         /// Output Dye1 member if it has name and units notation
         /// </summary>
-        /// <param name="dataInfot">dataInfo</param>
+        /// <param name="dataInfo">dataInfo</param>
         /// <returns></returns>
-        private string OutputDye1Result(SharedObj.MicroArrayDataInfo dataInfot)
+        private string OutputDye1Result(SharedObj.MicroArrayDataInfo dataInfo)
         {
-            if (dataInfot.Dye1Name == null || dataInfot.Dye1Units == null)
+            if (dataInfo.Dye1Name == null || dataInfo.Dye1Units == null)
             {
                 return string.Empty;
             }
             var sb = new StringBuilder();
             // The concentration and its unit share one cell, for example "1.250 pmol/uL", and µ is
             // replaced with u as in the header.
-            sb.Append(Seperator + dataInfot.Dye1Name.Replace("µ","u") +
-                        Seperator + dataInfot.Dye1Conc.ToString("F3", ResourceCulture) + " " + dataInfot.Dye1Units.Replace("µ", "u") +
-                        Seperator + dataInfot.Dye1Abs.ToString("F3", ResourceCulture));
+            sb.Append(Seperator + dataInfo.Dye1Name.Replace("µ","u") +
+                        Seperator + dataInfo.Dye1Conc.ToString("F3", ResourceCulture) + " " + dataInfo.Dye1Units.Replace("µ", "u") +
+                        Seperator + dataInfo.Dye1Abs.ToString("F3", ResourceCulture));
             return sb.ToString();
         }
 
         /// <summary>
         /// Output Dye2 member if it has name and units notation
         /// </summary>
-        /// <param name="dataInfot">dataInfo</param>
+        /// <param name="dataInfo">dataInfo</param>
         /// <returns></returns>
-        private string OutputDye2Result(SharedObj.MicroArrayDataInfo dataInfot)
+        private string OutputDye2Result(SharedObj.MicroArrayDataInfo dataInfo)
         {
-            if (dataInfot.Dye2Name == null || dataInfot.Dye2Units == null)
+            if (dataInfo.Dye2Name == null || dataInfo.Dye2Units == null)
             {
                 return string.Empty;
             }
             var sb = new StringBuilder();
-            sb.Append(Seperator + dataInfot.Dye2Name.Replace("µ", "u") +
-                        Seperator + dataInfot.Dye2Conc.ToString("F3", ResourceCulture) + " " + dataInfot.Dye2Units.Replace("µ", "u") +
-                        Seperator + dataInfot.Dye2Abs.ToString("F3", ResourceCulture));
+            sb.Append(Seperator + dataInfo.Dye2Name.Replace("µ", "u") +
+                        Seperator + dataInfo.Dye2Conc.ToString("F3", ResourceCulture) + " " + dataInfo.Dye2Units.Replace("µ", "u") +
+                        Seperator + dataInfo.Dye2Abs.ToString("F3", ResourceCulture));
             return sb.ToString();
         }
 

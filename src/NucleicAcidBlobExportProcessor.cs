@@ -62,8 +62,8 @@ namespace ZENVANIX.DataStorage
             var sb = new StringBuilder();
             if (dataInfo.DataVector != null)
             {
-                var s = dataInfo.DataVector.Time.ToLocalTime();
-                sb.Append(s.ToString(ResourceCulture));
+                var localTime = dataInfo.DataVector.Time.ToLocalTime();
+                sb.Append(localTime.ToString(ResourceCulture));
             }
             sb.Append(Seperator);
 
@@ -171,11 +171,11 @@ namespace ZENVANIX.DataStorage
                 // rows write only as many impurities as the data holds.
                 for (var i = 1; i < 4; i++)
                 {
-                    var unitStr = ZENVANIXStrings.ResourceManager.GetString("strImpurity", ResourceCulture) + " " + i;
-                    sb.Append(Seperator + unitStr);
-                    sb.Append(Seperator + unitStr + " A260");
-                    sb.Append(Seperator + unitStr + " %CV");
-                    sb.Append(Seperator + unitStr + " mM");
+                    var impurityLabel = ZENVANIXStrings.ResourceManager.GetString("strImpurity", ResourceCulture) + " " + i;
+                    sb.Append(Seperator + impurityLabel);
+                    sb.Append(Seperator + impurityLabel + " A260");
+                    sb.Append(Seperator + impurityLabel + " %CV");
+                    sb.Append(Seperator + impurityLabel + " mM");
                 }
             }
 

@@ -52,12 +52,12 @@ namespace ZENVANIX.DataStorage
             if (measurement==null) throw new ArgumentNullException();
 
             //Get Sample Time, SerialNumber, Software and Firmware for this measurement
-            object result;
-            // If the blob has no "WorkflowArgs" entry, result stays null and the versions are
+            object workflowArgsValue;
+            // If the blob has no "WorkflowArgs" entry, workflowArgsValue stays null and the versions are
             // looked up in an empty dictionary.
-            measurement.Blob.TryGetValue("WorkflowArgs", out result);
-            var resultsDictionary = (string) result;
-            var workingDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, object>>(resultsDictionary) ?? new Dictionary<string, object>();
+            measurement.Blob.TryGetValue("WorkflowArgs", out workflowArgsValue);
+            var workflowArgs = (string) workflowArgsValue;
+            var workingDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, object>>(workflowArgs) ?? new Dictionary<string, object>();
 
             // The stored value is taken as ticks and converted to local time, so the exported time
             // depends on the machine's time zone.
@@ -66,14 +66,14 @@ namespace ZENVANIX.DataStorage
             _strSampleTime = localDt.ToString(ResourceCulture);
             _strSerialNumber = measurement.BenchSerialNumber;
 
-            object result1 = null;
+            object version = null;
             // The out argument is reset on every TryGetValue call, so a missing key leaves the
             // version null and its row is left out.
-            workingDictionary.TryGetValue("firmwareversion", out result1);
-            _strFirmwareVersion = (string)result1;
+            workingDictionary.TryGetValue("firmwareversion", out version);
+            _strFirmwareVersion = (string)version;
 
-            workingDictionary.TryGetValue("softwareversion", out result1);
-            _strSoftwareVersion = (string)result1;
+            workingDictionary.TryGetValue("softwareversion", out version);
+            _strSoftwareVersion = (string)version;
 
             var dataInfo = MeasurementTableRowProcessor.GetPedestalImageResultInfo(measurement.Blob);
 

@@ -71,18 +71,18 @@ namespace ZENVANIX.DataStorage
 
             // Group data is JSON of string pairs; its "Diagnostics_Pv" value is then parsed again
             // in the TypeSerializer format.
-            var groupdata = JsonSerializer.DeserializeFromString<Dictionary<string, string>>(GroupData.BlobData);
+            var blobData = JsonSerializer.DeserializeFromString<Dictionary<string, string>>(GroupData.BlobData);
             // Without a "Diagnostics_Pv" entry, results and version fields keep whatever a
             // previous call left in them.
-            if (groupdata.ContainsKey("Diagnostics_Pv"))
+            if (blobData.ContainsKey("Diagnostics_Pv"))
             {
-                var resultsDictionary = groupdata["Diagnostics_Pv"];
-                _pvData = MeasurementTableRowProcessor.GetPvResultListWithoutPassFaillMessage(resultsDictionary);
+                var diagnosticsJson = blobData["Diagnostics_Pv"];
+                _pvData = MeasurementTableRowProcessor.GetPvResultListWithoutPassFaillMessage(diagnosticsJson);
 
-                var workingDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(resultsDictionary);
-                _strSerialNumber = workingDictionary.ContainsKey("serialnumber") ? workingDictionary["serialnumber"] : null;
-                _strFirmwareVersion = workingDictionary.ContainsKey("firmwareversion") ? workingDictionary["firmwareversion"] : null;
-                _strSoftwareVersion = workingDictionary.ContainsKey("softwareversion") ? workingDictionary["softwareversion"] : null;
+                var diagnosticsData = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(diagnosticsJson);
+                _strSerialNumber = diagnosticsData.ContainsKey("serialnumber") ? diagnosticsData["serialnumber"] : null;
+                _strFirmwareVersion = diagnosticsData.ContainsKey("firmwareversion") ? diagnosticsData["firmwareversion"] : null;
+                _strSoftwareVersion = diagnosticsData.ContainsKey("softwareversion") ? diagnosticsData["softwareversion"] : null;
             }
 
             if (_measurement != null)

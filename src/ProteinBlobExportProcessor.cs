@@ -83,24 +83,22 @@ namespace ZENVANIX.DataStorage
             var proteinsLabelsDataInfo = _dataInfo as ProteinsLabelsDataInfo;
             if (proteinsLabelsDataInfo != null)
             {
-                var proteinLabelsDataInfo = proteinsLabelsDataInfo as ProteinsLabelsDataInfo;
-
-                if (dyeNumber == Dye1 && proteinLabelsDataInfo.Dye1Name != null)
+                if (dyeNumber == Dye1 && proteinsLabelsDataInfo.Dye1Name != null)
                 {
-                    DyeExportResults[Dye1].Name = proteinLabelsDataInfo.Dye1Name;
+                    DyeExportResults[Dye1].Name = proteinsLabelsDataInfo.Dye1Name;
                     // Units go through Replace, so a null Dye1Units with a non-null name throws
                     // here.
-                    DyeExportResults[Dye1].Units = proteinLabelsDataInfo.Dye1Units.Replace("µ", "u");
-                    DyeExportResults[Dye1].Conc = proteinLabelsDataInfo.Dye1Conc;
-                    DyeExportResults[Dye1].Abs = proteinLabelsDataInfo.Dye1Abs;
+                    DyeExportResults[Dye1].Units = proteinsLabelsDataInfo.Dye1Units.Replace("µ", "u");
+                    DyeExportResults[Dye1].Conc = proteinsLabelsDataInfo.Dye1Conc;
+                    DyeExportResults[Dye1].Abs = proteinsLabelsDataInfo.Dye1Abs;
                 }
                 
-                if (dyeNumber == Dye2 && proteinLabelsDataInfo.Dye2Name != null)
+                if (dyeNumber == Dye2 && proteinsLabelsDataInfo.Dye2Name != null)
                 {
-                    DyeExportResults[Dye2].Name = proteinLabelsDataInfo.Dye2Name;
-                    DyeExportResults[Dye2].Units = proteinLabelsDataInfo.Dye2Units.Replace("µ", "u");
-                    DyeExportResults[Dye2].Conc = proteinLabelsDataInfo.Dye2Conc;
-                    DyeExportResults[Dye2].Abs = proteinLabelsDataInfo.Dye2Abs;
+                    DyeExportResults[Dye2].Name = proteinsLabelsDataInfo.Dye2Name;
+                    DyeExportResults[Dye2].Units = proteinsLabelsDataInfo.Dye2Units.Replace("µ", "u");
+                    DyeExportResults[Dye2].Conc = proteinsLabelsDataInfo.Dye2Conc;
+                    DyeExportResults[Dye2].Abs = proteinsLabelsDataInfo.Dye2Abs;
                 }
 
              }
@@ -159,7 +157,7 @@ namespace ZENVANIX.DataStorage
             // Falls back to the raw subtype when no display name is found.
             if (string.IsNullOrEmpty(_applicationSubType)) _applicationSubType = _dataInfo.ApplicationSubType;
 
-            sb = sb.Append(Seperator + _dataInfo.AvgConc.ToString("F3", ResourceCulture) + Seperator +
+            sb.Append(Seperator + _dataInfo.AvgConc.ToString("F3", ResourceCulture) + Seperator +
                             _dataInfo.AvgA280.ToString("F3", ResourceCulture));
 
             // The A260/A280 ratio column exists only in the plain protein layout, matching the
@@ -190,13 +188,11 @@ namespace ZENVANIX.DataStorage
             // baseline columns; both take two cells.
             if (_forProteinsLabels && proteinsLabelsDataInfo != null)
             {
-                var proteinLabelsDataInfo = proteinsLabelsDataInfo as ProteinsLabelsDataInfo;
-
-                if (proteinLabelsDataInfo.AnalysisCorrection)
+                if (proteinsLabelsDataInfo.AnalysisCorrection)
                 {
                     // Wavelength uses "F0", so 280.4 exports as "280".
-                    sb.Append(Seperator + proteinLabelsDataInfo.AnalysisCorrectionWavelength.ToString("F0"));
-                    sb.Append(Seperator + proteinLabelsDataInfo.AnalysisCorrectionWavelengthAbs.ToString("F3", ResourceCulture));
+                    sb.Append(Seperator + proteinsLabelsDataInfo.AnalysisCorrectionWavelength.ToString("F0"));
+                    sb.Append(Seperator + proteinsLabelsDataInfo.AnalysisCorrectionWavelengthAbs.ToString("F3", ResourceCulture));
                 }
                 else
                 {
@@ -221,15 +217,13 @@ namespace ZENVANIX.DataStorage
             }
              if (_forProteinsLabels && proteinsLabelsDataInfo != null)
             {
-
-                var proteinLabelsDataInfo = proteinsLabelsDataInfo as ProteinsLabelsDataInfo;
                 // Sloping dye correction exports as localized OFF or ON.
                 string slopingResult = Resources.ZENVANIXStrings.ResourceManager.GetString("csvOFF", ResourceCulture);
-                if  (proteinLabelsDataInfo.SlopingDyeCorrection)
+                if  (proteinsLabelsDataInfo.SlopingDyeCorrection)
                 {
                      slopingResult = Resources.ZENVANIXStrings.ResourceManager.GetString("csvON", ResourceCulture);
                 }
-                sb = sb.Append(Seperator + slopingResult);
+                sb.Append(Seperator + slopingResult);
 
                 sb.Append(OutputDyeResult(DyeExportResults[Dye1]));
                 sb.Append(OutputDyeResult(DyeExportResults[Dye2]));
@@ -264,10 +258,10 @@ namespace ZENVANIX.DataStorage
         public string GetHeader()
         {
             // The concentration heading is always labelled in mg/mL, whatever the row's units.
-            var customString = "(" + MeasurementTableRowProcessor.GetCustomMethodUnitsEnumString(CustomMethodUnitsEnum.mgML) + ")";
+            var units = "(" + MeasurementTableRowProcessor.GetCustomMethodUnitsEnumString(CustomMethodUnitsEnum.mgML) + ")";
             var sb = new StringBuilder();
 
-            sb.Append(Resources.ZENVANIXStrings.ResourceManager.GetString("csvDate", ResourceCulture) + Seperator + Resources.ZENVANIXStrings.ResourceManager.GetString("csvSampleName", ResourceCulture) + Seperator + Resources.ZENVANIXStrings.ResourceManager.GetString("csvProtein", ResourceCulture) + customString.Replace("µ","u") + Seperator +
+            sb.Append(Resources.ZENVANIXStrings.ResourceManager.GetString("csvDate", ResourceCulture) + Seperator + Resources.ZENVANIXStrings.ResourceManager.GetString("csvSampleName", ResourceCulture) + Seperator + Resources.ZENVANIXStrings.ResourceManager.GetString("csvProtein", ResourceCulture) + units.Replace("µ","u") + Seperator +
                 Resources.ZENVANIXStrings.ResourceManager.GetString("csvA280", ResourceCulture) + Seperator);
             if (!_forProteinsLabels) sb.Append(Resources.ZENVANIXStrings.ResourceManager.GetString("csv260280", ResourceCulture) + Seperator);
 
@@ -286,15 +280,15 @@ namespace ZENVANIX.DataStorage
             }
             if(!_forProteinsLabels)
             {
-                sb.Append(Seperator + " " + Resources.ZENVANIXStrings.ResourceManager.GetString("strCorrectedValue", ResourceCulture) + customString.Replace("µ", "u"));
+                sb.Append(Seperator + " " + Resources.ZENVANIXStrings.ResourceManager.GetString("strCorrectedValue", ResourceCulture) + units.Replace("µ", "u"));
                 sb.Append(Seperator + " " + Resources.ZENVANIXStrings.strCorrectedPctCV);
                 // i runs 1 to 3, so the header always shows three impurity groups.
                 for (var i = 1; i < 4; i++)
                 {
-                    var imp = Resources.ZENVANIXStrings.ResourceManager.GetString("strImpurity", ResourceCulture) + " " + i.ToString();
-                    sb.Append(Seperator + imp);
-                    sb.Append(Seperator + imp + " A280");
-                    sb.Append(Seperator + imp + " %CV");
+                    var impurityLabel = Resources.ZENVANIXStrings.ResourceManager.GetString("strImpurity", ResourceCulture) + " " + i.ToString();
+                    sb.Append(Seperator + impurityLabel);
+                    sb.Append(Seperator + impurityLabel + " A280");
+                    sb.Append(Seperator + impurityLabel + " %CV");
                 }
 
             }

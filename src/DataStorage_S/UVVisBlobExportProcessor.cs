@@ -84,27 +84,26 @@ namespace ZENVANIX.DataStorage_S {
 
             // This lookup passes no culture, so it resolves against the current UI culture, not
             // ResourceCulture.
-            string s = ZENVANIX.Resources.ZENVANIXStrings.ResourceManager.GetString("DyeNone");
+            string baselineText = ZENVANIX.Resources.ZENVANIXStrings.ResourceManager.GetString("DyeNone");
             if (dataInfo.BaselineCorrection) {
                 // Example: an absorbance of 0.05 at 340 gives "0.05 <Abs> @ 340.00<nm>". Both
                 // numbers use F2.
-                s = dataInfo.BaselineAbs.ToString("F2") + " " +
+                baselineText = dataInfo.BaselineAbs.ToString("F2") + " " +
                     ZENVANIX.Resources.ZENVANIXStrings.ResourceManager.GetString("strAbs",ResourceCulture) +
                     " @ " + dataInfo.BaselineWavelength.ToString("F2") +
                     ZENVANIX.Resources.ZENVANIXStrings.ResourceManager.GetString("strNm",ResourceCulture);
             }
-            sb.Append(s + Seperator);
+            sb.Append(baselineText + Seperator);
 
-            double doubleValue;
+            double absorbance;
 
             // The list is empty until GetHeader has found a uvvislist, and in that case no
             // absorbance columns are written.
             foreach(int wavelength in wavelengths) {
-                VectorTools.ExtractElement(dataInfo.DataVector, wavelength, out doubleValue);
+                VectorTools.ExtractElement(dataInfo.DataVector, wavelength, out absorbance);
                 // F2 with no culture argument follows the current culture, so the decimal mark may
                 // be a comma.
-                string dataString = doubleValue.ToString("F2");
-                sb.Append(dataString);
+                sb.Append(absorbance.ToString("F2"));
                 sb.Append(Seperator);
             }
 
@@ -135,10 +134,10 @@ namespace ZENVANIX.DataStorage_S {
             // list of ints.
             if (Measurement.Blob.ContainsKey("WorkflowArgs")) {
                 string args = (string)Measurement.Blob["WorkflowArgs"];
-                Dictionary<string, string> mxs = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(args);
-                if (mxs != null) {
-                    if (mxs.ContainsKey("uvvislist")) {
-                        List<int> uvvislist =  TypeSerializer.DeserializeFromString<List<int>>(mxs["uvvislist"]);
+                Dictionary<string, string> workflowArgs = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(args);
+                if (workflowArgs != null) {
+                    if (workflowArgs.ContainsKey("uvvislist")) {
+                        List<int> uvvislist =  TypeSerializer.DeserializeFromString<List<int>>(workflowArgs["uvvislist"]);
                         // If the list fails to deserialize, the data rows get no wavelength columns.
                         wavelengths = uvvislist ?? new List<int>();
                         if (uvvislist != null) {
