@@ -11,7 +11,7 @@ namespace DataStorage.Tests
 {
     public class MeasurementJobsTests
     {
-        // Fixed ids whose shards (FNV-1a of the text, 4 shards) are 2, 3, 0 and 1.
+        // Fixed ids whose shards (FNV-1a of the text, 4 shards) are 2, 3 and 0.
         private static readonly Guid A = new Guid("aaaaaaaa-0000-0000-0000-000000000001");
         private static readonly Guid B = new Guid("aaaaaaaa-0000-0000-0000-000000000002");
         private static readonly Guid C = new Guid("aaaaaaaa-0000-0000-0000-000000000003");

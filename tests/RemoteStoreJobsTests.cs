@@ -17,7 +17,7 @@ using ZENVANIX.Resources;
 namespace DataStorage.Tests
 {
     /// <summary>
-    /// J2 size limit, J24 instrument write-only mode, J25 PC service connections.
+    /// The store's size limit, the instrument's write-only mode and the PC service's connections.
     /// </summary>
     public class RemoteStoreJobsTests
     {
@@ -63,7 +63,7 @@ namespace DataStorage.Tests
             }
         }
 
-        // ---- J24: the instrument's write-only mode
+        // ---- The instrument's write-only mode
 
         [Fact]
         public void ControlFromPcMakesInstrumentWriteOnlyUntilGivenBack()
@@ -148,7 +148,7 @@ namespace DataStorage.Tests
             }
         }
 
-        // ---- J25: the PC service's connections to instruments
+        // ---- The PC service's connections to instruments
 
         /// <summary>
         /// An instrument on 127.0.0.1 and a free port: every request answers 200, POSTs are recorded as "path body".
