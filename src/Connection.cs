@@ -61,8 +61,8 @@ namespace ZENVANIX.DataStorage
             // calls name the same endpoints.
             _registeredInstrumentRemoteListeners = RemoteUtilities.GenerateDataStorageRemoteListenerList(LocalLocationListeningOn, "");
 
-            // LocationToSend is shared state. It must be set right before each post so the post
-            // reaches this instrument.
+            // LocationToSend is kept per thread. It must be set on the posting thread before each
+            // post so the post reaches this instrument.
             Utilities.LocationToSend = LocationTakingControlOf;
             var dto = new SubscribeRemoteListenersDto {
                 EndpointsToAdd = _registeredInstrumentRemoteListeners

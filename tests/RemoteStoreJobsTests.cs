@@ -158,6 +158,8 @@ namespace DataStorage.Tests
             private readonly HttpListener _listener = new HttpListener();
             private readonly List<string> _posts = new List<string>();
             public readonly string Location;
+            /// <summary>Called with each request's path on the listener's thread, before it is answered.</summary>
+            public Action<string> OnRequest = path => { };
 
             public InstrumentStandIn()
             {
@@ -176,6 +178,7 @@ namespace DataStorage.Tests
                             var context = _listener.GetContext();
                             using (var reader = new StreamReader(context.Request.InputStream))
                                 lock (_posts) _posts.Add(context.Request.Url.AbsolutePath + " " + reader.ReadToEnd());
+                            OnRequest(context.Request.Url.AbsolutePath);
                             context.Response.Close();
                         }
                     }
@@ -224,6 +227,24 @@ namespace DataStorage.Tests
                 Assert.Empty(Rw.Connections);
                 Assert.Equal(new[] { Subscribe, Unsubscribe, Release }, instrument.Paths);
                 Assert.Contains("\"RemoteDataStoreId\":\"00000000000000000000000000000000\"", instrument.Posts.Last());
+            }
+        }
+
+        [Fact]
+        public void ReleaseReachesItsOwnInstrumentWhenAnotherConnectionPostsFromAnotherThreadMeanwhile()
+        {
+            using (var first = new InstrumentStandIn())
+            using (var second = new InstrumentStandIn())
+            using (var host = new TestHost(TestHost.PcApplicationName))
+            {
+                host.Send(Setup(Instrument(first.Location, true), Instrument(second.Location, true)));
+                Grant(host, first.Location);
+                // The second instrument's grant is handled on the first one's listener thread, between the first
+                // connection's unsubscribe and its release.
+                first.OnRequest = path => { if (path == Unsubscribe) Grant(host, second.Location); };
+                Rw.Connections[Rw.LocalListeningOnAddresses[0] + first.Location].Cleanup();
+                Assert.Equal(new[] { Subscribe, Unsubscribe, Release }, first.Paths);
+                Assert.Equal(new[] { Subscribe }, second.Paths);
             }
         }
 

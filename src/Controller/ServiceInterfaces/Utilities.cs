@@ -14,9 +14,10 @@ namespace DataStorage.Controller.ServiceInterfaces
         private static readonly HttpClient Client = new HttpClient();
 
         /// <summary>
-        /// Base address of the back end the next post goes to. Shared by every caller.
+        /// Base address of the back end the next post on this thread goes to. Kept per thread, so each
+        /// caller's post goes where that caller set it.
         /// </summary>
-        public static string LocationToSend { get; set; }
+        [ThreadStatic] public static string LocationToSend;
 
         /// <summary>
         /// Posts the DTO as JSON to LocationToSend + route and returns the reply body; on failure it
